@@ -47,15 +47,22 @@ namespace SpraakNaarTekst
             }
             try
             {
-                doel.AccessibilityObject.RaiseAutomationNotification(
-                    System.Windows.Forms.Automation.AutomationNotificationKind.Other,
-                    System.Windows.Forms.Automation.AutomationNotificationProcessing.ImportantMostRecent,
-                    tekst);
+                Meld(doel, tekst);
             }
             catch (Exception)
             {
                 uiaWerkt = false;
             }
+        }
+
+        // Een eigen methode: ontbreekt het type (Mono), dan faalt pas deze
+        // aanroep en vangt Zeg dat op.
+        private static void Meld(Form doel, string tekst)
+        {
+            doel.AccessibilityObject.RaiseAutomationNotification(
+                System.Windows.Forms.Automation.AutomationNotificationKind.Other,
+                System.Windows.Forms.Automation.AutomationNotificationProcessing.ImportantMostRecent,
+                tekst);
         }
 
         private static object Jaws()
