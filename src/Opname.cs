@@ -13,6 +13,7 @@ namespace SpraakNaarTekst
     {
         public static List<Apparaat> Lijst() { throw new NotImplementedException(); }
         public static Apparaat Standaard() { throw new NotImplementedException(); }
+        // De gekozen microfoon (instelling "Microfoon", het Id), anders de standaard.
         public static Apparaat InGebruik() { throw new NotImplementedException(); }
     }
 
