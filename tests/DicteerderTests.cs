@@ -1,0 +1,100 @@
+using System.Linq;
+using Xunit;
+
+namespace SpraakNaarTekst.Tests
+{
+    public class DicteerderTests
+    {
+        private static System.Func<int, bool> Neer(params int[] toetsen)
+        {
+            return vk => toetsen.Contains(vk);
+        }
+
+        [Fact]
+        public void HoudtoetsVraagtBeideToetsenEnStaatUitMetRechterCtrl()
+        {
+            Instellingen.Zet("RechterCtrl", true);
+            Instellingen.Zet("HoudToets", "lctrlshift");
+            Sneltoetsen.Keuze houd = Dicteerder.HoudToets();
+            Assert.False(Dicteerder.HoudIngedrukt(houd, Neer(162)));
+            Assert.True(Dicteerder.HoudIngedrukt(houd, Neer(162, 160)));
+
+            Instellingen.Zet("RechterCtrl", false);
+            Assert.False(Dicteerder.HoudIngedrukt(Dicteerder.HoudToets(), Neer(162, 160)));
+            Instellingen.Zet("RechterCtrl", true);
+        }
+
+        [Fact]
+        public void HerstartNeemtDeNieuweHoudtoets()
+        {
+            Instellingen.Zet("RechterCtrl", true);
+            Instellingen.Zet("HoudToets", "f12");
+            Sneltoetsen.Keuze houd = Dicteerder.HoudToets();
+            Assert.True(Dicteerder.HoudIngedrukt(houd, Neer(123)));
+            Assert.False(Dicteerder.HoudIngedrukt(houd, Neer(162, 160)));
+            Instellingen.Zet("HoudToets", "lctrlshift");
+        }
+
+        [Fact]
+        public void EenAndereToetsBijCtrlShiftIsGeenDictaat()
+        {
+            Sneltoetsen.Keuze ctrlShift = Sneltoetsen.HoudToetsen[0];
+            Assert.False(Dicteerder.AndereToets(ctrlShift, Neer(162, 160, 17, 16)));
+            Assert.True(Dicteerder.AndereToets(ctrlShift, Neer(162, 160, 17, 16, 37)));
+            Assert.False(Dicteerder.AndereToets(Sneltoetsen.HoudToetsen.First(k => k.Id == "f12"), Neer(123, 65)));
+        }
+
+        [Fact]
+        public void VasteToetsStoptNaStilteOfMaximaleDuur()
+        {
+            Assert.Null(Dicteerder.Stopreden(100, 29.9, 30, 10));
+            Assert.Equal("SayStopSilence", Dicteerder.Stopreden(100, 30, 30, 10));
+            Assert.Equal("SayStopMaxTime", Dicteerder.Stopreden(600, 0, 30, 10));
+            Assert.Null(Dicteerder.Stopreden(5000, 5000, 0, 0));
+        }
+
+        [Fact]
+        public void TeKortOfStilGeeftNiets()
+        {
+            Assert.False(Dicteerder.Bruikbaar(0.3, 0.5));
+            Assert.False(Dicteerder.Bruikbaar(4, 0));
+            Assert.True(Dicteerder.Bruikbaar(4, 0.3));
+        }
+
+        [Fact]
+        public void LeesDatVoorIsEenOpdrachtZolangDieAanStaat()
+        {
+            Instellingen.Zet("VoorleesOpdracht", true);
+            Assert.True(Dicteerder.IsOpdracht("Lees dat maar voor."));
+            Assert.False(Dicteerder.IsOpdracht("Lees dat voor aan de kinderen van de buren."));
+            Instellingen.Zet("VoorleesOpdracht", false);
+            Assert.False(Dicteerder.IsOpdracht("Lees dat voor."));
+            Instellingen.Zet("VoorleesOpdracht", true);
+        }
+
+        [Fact]
+        public void SpatieErtussenAlleenWaarNodig()
+        {
+            Instellingen.Zet("SpatieErtussen", true);
+            Assert.Equal(" Dit klopt.", Dicteerder.Vorm(new Invulveld.Info { Ervoor = "Hallo." }, "Dit klopt."));
+            Assert.Equal("Dit klopt.", Dicteerder.Vorm(new Invulveld.Info { Ervoor = "" }, "Dit klopt."));
+            Assert.Equal(" Dit klopt.", Dicteerder.Vorm(new Invulveld.Info(), "Dit klopt."));
+            Instellingen.Zet("SpatieErtussen", false);
+            Assert.Equal("Dit klopt.", Dicteerder.Vorm(new Invulveld.Info { Ervoor = "Hallo." }, "Dit klopt."));
+            Instellingen.Zet("SpatieErtussen", true);
+        }
+
+        [Fact]
+        public void HetVeldBepaaltDeTekst()
+        {
+            Instellingen.Zet("SpatieErtussen", false);
+            Assert.Equal("Vergadering morgen", Dicteerder.Vorm(new Invulveld.Info { Soort = Invulveld.Soort.Kort }, "Vergadering morgen."));
+            Instellingen.Zet("Zoekvak", true);
+            Assert.Equal("Weer in Utrecht", Dicteerder.Vorm(new Invulveld.Info { Soort = Invulveld.Soort.Zoek }, "Weer in Utrecht."));
+            Instellingen.Zet("Zoekvak", false);
+            Assert.Equal("Weer in Utrecht.", Dicteerder.Vorm(new Invulveld.Info { Soort = Invulveld.Soort.Zoek }, "Weer in Utrecht."));
+            Instellingen.Zet("Zoekvak", true);
+            Instellingen.Zet("SpatieErtussen", true);
+        }
+    }
+}
