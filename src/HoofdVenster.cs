@@ -58,13 +58,13 @@ namespace SpraakNaarTekst
         {
             Controls.Remove(MainMenuStrip);
             var menu = new MenuStrip();
-            menu.Items.Add(Menu("MiFile",
+            menu.Items.Add(Submenu("MiFile",
                 Item("MiTranscribeFile", () => UitschrijfVenster.Kies(this)),
                 Item("MiComputerAudio", ComputerGeluid),
                 Item("MiWatchFolder", () => Mapbewaker.Venster(this)),
                 new ToolStripSeparator(),
                 Item("MiExit", Close)));
-            menu.Items.Add(Menu("MiDictation",
+            menu.Items.Add(Submenu("MiDictation",
                 Microfoonmenu(),
                 Item("MiMicTest", () => { Apparaat mic = Microfoons.InGebruik(); MicrofoonTest.Start(this, mic != null ? mic.Id : ""); }),
                 Keuzemenu("MiDictationLanguage", Modellen.Taal, t => { Modellen.Taal = t; Vul(); },
@@ -72,7 +72,7 @@ namespace SpraakNaarTekst
                 Vinkje("MiTranslate", Modellen.Vertalen, aan => Modellen.Vertalen = aan),
                 Item("MiModel", () => { using (var v = new ModelVenster(false)) v.ShowDialog(this); }),
                 Item("MiDictionary", () => WoordenboekVenster.Toon(this))));
-            menu.Items.Add(Menu("MiSettings",
+            menu.Items.Add(Submenu("MiSettings",
                 Item("MiSounds", () => InstellingenVenster.Geluidjes(this)),
                 Item("MiSpeed", () => InstellingenVenster.Snelheid(this)),
                 Item("MiInsertText", () => InstellingenVenster.TekstInvullen(this)),
@@ -83,7 +83,7 @@ namespace SpraakNaarTekst
                 new ToolStripSeparator(),
                 Item("MiStorage", () => OpslagVenster.Toon(this)),
                 Item("MiMakePortable", () => PortableVenster.Maak(this))));
-            menu.Items.Add(Menu("MiHelp",
+            menu.Items.Add(Submenu("MiHelp",
                 Item("MiTour", () => Hulp.Rondleiding(this)),
                 Item("MiCounter", () => Teller.Toon(this)),
                 Item("MiCheckUpdates", () => bijwerken.ControleerOpUpdates()),
@@ -96,7 +96,7 @@ namespace SpraakNaarTekst
             if (stand.Text.Length == 0) stand.Text = Teksten.T("StatusReady");
         }
 
-        private static ToolStripMenuItem Menu(string sleutel, params ToolStripItem[] items)
+        private static ToolStripMenuItem Submenu(string sleutel, params ToolStripItem[] items)
         {
             var m = new ToolStripMenuItem(Teksten.T(sleutel));
             m.DropDownItems.AddRange(items);

@@ -16,6 +16,14 @@ import sys
 N_VOCAB, N_AUDIO_CTX, N_TEXT_CTX, N_MELS, N_FFT = 51865, 1500, 448, 80, 201
 N_STATE, N_HEAD, N_LAYER = 32, 1, 1
 N_TEKST = 50257  # gewone tokens (0..50256); whisper.cpp vult de speciale tokens zelf aan
+NL, NOSP, BEG = 50259 + 12, 50362, 50364  # <|nl|>, <|nospeech|>, tijdstempel 0.00
+import os
+EMB_SCHAAL = float(os.environ.get("EMB", "0.45"))
+LN_GEWICHT = float(os.environ.get("LNW", "10"))
+VAST = float(os.environ.get("VAST", "15"))
+TS_VOORKEUR = float(os.environ.get("TSV", "0.8"))
+TS_HELLING = float(os.environ.get("TSH", "1.5"))
+NL_VOORKEUR = float(os.environ.get("NLV", "3"))
 
 rnd = random.Random(2024)
 
@@ -101,10 +109,26 @@ def schrijf(pad):
             mlp(blok)
         norm("encoder.ln_post")
 
-        # Decoder. De 256 losse bytes krijgen een nul-embedding: zo worden ze (bijna)
-        # nooit gekozen en bestaat de uitvoer uit woorden, niet uit losse tekens.
-        tensor(uit, "decoder.positional_embedding", [s, N_TEXT_CTX], False, willekeurig(s * N_TEXT_CTX, 0.1))
-        emb = [0.0] * (256 * s) + willekeurig((N_VOCAB - 256) * s, 1.0)
+        # Decoder. Woordkeuze = token_embedding . h met h = decoder.ln(x). Dimensie 0 van h is
+        # vast (ln: gewicht 0, bias VAST), zodat dimensie 0 van een token-embedding een vaste
+        # voorkeur voor dat token geeft: tijdstempels krijgen er een (hoe later, hoe meer), zodat
+        # een segment na een paar woorden eindigt; <|nospeech|> krijgt een afkeer, "nl" een
+        # voorkeur bij taalherkenning. De 256 losse bytes krijgen een nul-embedding: die worden
+        # nooit gekozen, de uitvoer bestaat uit woorden.
+        tensor(uit, "decoder.positional_embedding", [s, N_TEXT_CTX], False, willekeurig(s * N_TEXT_CTX, 1.0))
+        emb = []
+        for t in range(N_VOCAB):
+            if t < 256:
+                emb += [0.0] * s
+                continue
+            voorkeur = 0.0
+            if t >= BEG:
+                voorkeur = TS_VOORKEUR + TS_HELLING * (t - BEG) / (N_VOCAB - BEG)
+            elif t == NOSP:
+                voorkeur = -2.0
+            elif t == NL:
+                voorkeur = NL_VOORKEUR
+            emb += [voorkeur] + willekeurig(s - 1, EMB_SCHAAL)
         tensor(uit, "decoder.token_embedding.weight", [s, N_VOCAB], True, emb)
         for i in range(N_LAYER):
             blok = "decoder.blocks.%d" % i
@@ -113,7 +137,8 @@ def schrijf(pad):
             aandacht(blok + ".cross_attn")
             norm(blok + ".cross_attn_ln")
             mlp(blok)
-        norm("decoder.ln")
+        tensor(uit, "decoder.ln.weight", [s], False, [0.0] + [LN_GEWICHT] * (s - 1))
+        tensor(uit, "decoder.ln.bias", [s], False, [VAST] + [0.0] * (s - 1))
 
 
 if __name__ == "__main__":
