@@ -25,13 +25,24 @@ namespace SpraakNaarTekst.Tests
         }
 
         [Fact]
-        public void HerstartNeemtDeNieuweHoudtoets()
+        public void HerstartNeemtDeNieuweToetsen()
         {
             Instellingen.Zet("RechterCtrl", true);
-            Instellingen.Zet("HoudToets", "f12");
-            Sneltoetsen.Keuze houd = Dicteerder.HoudToets();
-            Assert.True(Dicteerder.HoudIngedrukt(houd, Neer(123)));
-            Assert.False(Dicteerder.HoudIngedrukt(houd, Neer(162, 160)));
+            Instellingen.Zet("HoudToets", "lctrlshift");
+            using (var venster = new System.Windows.Forms.Form())
+            {
+                var dicteerder = new Dicteerder(venster);
+                Instellingen.Zet("HoudToets", "f12");
+                Assert.True(Dicteerder.HoudIngedrukt(dicteerder.Houd, Neer(162, 160)));
+                dicteerder.Herstart();
+                Assert.True(Dicteerder.HoudIngedrukt(dicteerder.Houd, Neer(123)));
+                Assert.False(Dicteerder.HoudIngedrukt(dicteerder.Houd, Neer(162, 160)));
+                Instellingen.Zet("RechterCtrl", false);
+                dicteerder.Herstart();
+                Assert.Null(dicteerder.Houd);
+                dicteerder.Stop();
+            }
+            Instellingen.Zet("RechterCtrl", true);
             Instellingen.Zet("HoudToets", "lctrlshift");
         }
 
