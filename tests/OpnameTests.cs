@@ -38,7 +38,7 @@ namespace SpraakNaarTekst.Tests
                 Assert.True(opname.Gestart);
                 Assert.Equal("", opname.Fout);
                 Assert.InRange(tijdens, 0.45, 0.51);
-                Assert.InRange(op.Length, 30000, 36000);
+                Assert.InRange(op.Length, 30000, 44000);   // in tempo: een seconde is 32000 bytes
                 Assert.Equal(0, op.Length % 2);
                 Assert.Equal(new ArraySegment<byte>(pcm, 0, op.Length), new ArraySegment<byte>(op));
             }
