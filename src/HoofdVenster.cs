@@ -137,6 +137,8 @@ namespace SpraakNaarTekst
                 string nu = Instellingen.Tekst("Microfoon", "");
                 var lijst = new List<string[]> { new[] { "", Teksten.T("MiMicDefault") } };
                 foreach (Apparaat a in Microfoons.Lijst()) lijst.Add(new[] { a.Id, a.Naam });
+                // Een gekozen microfoon die er niet meer is: dan de standaard.
+                if (!lijst.Exists(k => k[0] == nu)) nu = "";
                 foreach (string[] k in lijst)
                 {
                     string id = k[0];

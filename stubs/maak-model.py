@@ -76,8 +76,8 @@ def schrijf(pad):
             token = bytes([i]) if i < 256 else next(bron)
             uit.write(struct.pack("<i", len(token)) + token)
 
-        def lin(naam, n_in, n_uit, bias=True):  # 2-D gewicht in f16, bias in f32
-            tensor(uit, naam + ".weight", [n_in, n_uit], True, willekeurig(n_in * n_uit, n_in ** -0.5))
+        def lin(naam, n_in, n_uit, bias=True, schaal=1.0):  # 2-D gewicht in f16, bias in f32
+            tensor(uit, naam + ".weight", [n_in, n_uit], True, willekeurig(n_in * n_uit, schaal * n_in ** -0.5))
             if bias:
                 tensor(uit, naam + ".bias", [n_uit], False, willekeurig(n_uit, 0.02))
 
@@ -85,11 +85,11 @@ def schrijf(pad):
             tensor(uit, naam + ".weight", [s], False, [1.0] * s)
             tensor(uit, naam + ".bias", [s], False, [0.0] * s)
 
-        def aandacht(naam):
-            lin(naam + ".query", s, s)
+        def aandacht(naam, q=1.0, o=1.0):
+            lin(naam + ".query", s, s, schaal=q)
             lin(naam + ".key", s, s, bias=False)
             lin(naam + ".value", s, s)
-            lin(naam + ".out", s, s)
+            lin(naam + ".out", s, s, schaal=o)
 
         def mlp(blok):
             lin(blok + ".mlp.0", s, 4 * s)
@@ -115,7 +115,7 @@ def schrijf(pad):
         # een segment na een paar woorden eindigt; <|nospeech|> krijgt een afkeer, "nl" een
         # voorkeur bij taalherkenning. De 256 losse bytes krijgen een nul-embedding: die worden
         # nooit gekozen, de uitvoer bestaat uit woorden.
-        tensor(uit, "decoder.positional_embedding", [s, N_TEXT_CTX], False, willekeurig(s * N_TEXT_CTX, 1.0))
+        tensor(uit, "decoder.positional_embedding", [s, N_TEXT_CTX], False, willekeurig(s * N_TEXT_CTX, float(os.environ.get("PE", "1"))))
         emb = []
         for t in range(N_VOCAB):
             if t < 256:
@@ -134,7 +134,7 @@ def schrijf(pad):
             blok = "decoder.blocks.%d" % i
             aandacht(blok + ".attn")
             norm(blok + ".attn_ln")
-            aandacht(blok + ".cross_attn")
+            aandacht(blok + ".cross_attn", float(os.environ.get("XQ", "1")), float(os.environ.get("XO", "1")))
             norm(blok + ".cross_attn_ln")
             mlp(blok)
         tensor(uit, "decoder.ln.weight", [s], False, [0.0] + [LN_GEWICHT] * (s - 1))
