@@ -166,7 +166,8 @@ namespace SpraakNaarTekst
         // Verwisselbare en vaste schijven, behalve de systeemschijf en pCloud.
         public static List<DriveInfo> Schijven()
         {
-            string systeem = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\";
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string systeem = windows.Length > 0 ? Path.GetPathRoot(windows) : "C:\\";
             var uit = new List<DriveInfo>();
             foreach (DriveInfo d in DriveInfo.GetDrives())
             {
