@@ -1,11 +1,12 @@
 /* Vervanger van user32.dll voor Mono op Linux (alleen via de dllmap in App.config).
  * Toetsstand en vensterfocus komen uit X11, zodat xdotool onder Xvfb de houdtoets kan
  * vasthouden; keybd_event gaat via XTest naar het venster met de focus. RegisterHotKey
- * zegt alleen ja: Mono kan geen WM_HOTKEY bezorgen. Bouwen: gcc -shared -fPIC ... -lX11 -lXtst */
+ * zegt alleen ja: Mono kan geen WM_HOTKEY bezorgen. Bouwen: gcc -shared -fPIC ... -lX11
+ * (XTest uit libXtst.so.6, dat xdotool meebrengt, wordt pas bij keybd_event geladen). */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/keysym.h>
-#include <X11/extensions/XTest.h>
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <string.h>
@@ -211,11 +212,18 @@ int UnregisterHotKey(void *h, int id) { (void)h; (void)id; return 1; }
 
 void keybd_event(unsigned char vk, unsigned char scan, unsigned int vlaggen, uintptr_t extra)
 {
+    static int (*nep)(Display *, unsigned int, Bool, unsigned long);
     KeySym a, b;
     (void)scan; (void)extra;
+    if (!nep)
+    {
+        void *xtst = dlopen("libXtst.so.6", RTLD_NOW);
+        if (xtst) nep = (int (*)(Display *, unsigned int, Bool, unsigned long))dlsym(xtst, "XTestFakeKeyEvent");
+        if (!nep) return;
+    }
     Keysyms(vk, &a, &b);
     if (a == NoSymbol || !Begin()) return;
     KeyCode k = XKeysymToKeycode(scherm, a);
-    if (k) XTestFakeKeyEvent(scherm, k, (vlaggen & 2) ? False : True, CurrentTime);
+    if (k) nep(scherm, k, (vlaggen & 2) ? False : True, CurrentTime);
     Einde();
 }
