@@ -202,7 +202,8 @@ namespace SpraakNaarTekst
             foreach (List<string> r in rijen)
             {
                 // de oude kopregel (Woord;Oorspronkelijk) overslaan – maar alleen de allereerste rij
-                bool kopRij = eerste && r.Count > 0 && (r[0].Trim().Equals("Woord", StringComparison.OrdinalIgnoreCase) || r[0].Trim().Equals("Word", StringComparison.OrdinalIgnoreCase));
+                bool kopRij = eerste && r.Count > 0 && (r[0].Trim().Equals("Woord", StringComparison.OrdinalIgnoreCase) || r[0].Trim().Equals("Word", StringComparison.OrdinalIgnoreCase)
+                    || r[0].Trim().Equals(Teksten.Kaal(Teksten.T("LblWord")), StringComparison.OrdinalIgnoreCase));
                 eerste = false;
                 if (kopRij || r.Count == 0) continue;
                 string zin = r[0].Trim().Replace("=", "");
@@ -219,7 +220,7 @@ namespace SpraakNaarTekst
         {
             tekst = tekst.TrimStart('\uFEFF');
             int eind = tekst.IndexOf('\n');
-            string kop = eind < 0 ? tekst : tekst.Substring(0, eind);
+            string kop = Regex.Replace(eind < 0 ? tekst : tekst.Substring(0, eind), "\"[^\"]*\"", ""); // tussen aanhalingstekens telt niet
             char scheiding = kop.Count(delegate(char c) { return c == ';'; }) > kop.Count(delegate(char c) { return c == ','; }) ? ';' : ',';
             List<List<string>> uit = new List<List<string>>();
             List<string> rij = new List<string>();
