@@ -202,8 +202,7 @@ namespace SpraakNaarTekst
             foreach (List<string> r in rijen)
             {
                 // de oude kopregel (Woord;Oorspronkelijk) overslaan – maar alleen de allereerste rij
-                bool kopRij = eerste && r.Count > 0 && (r[0].Trim().Equals("Woord", StringComparison.OrdinalIgnoreCase) || r[0].Trim().Equals("Word", StringComparison.OrdinalIgnoreCase)
-                    || r[0].Trim().Equals(Teksten.Kaal(Teksten.T("LblWord")), StringComparison.OrdinalIgnoreCase));
+                bool kopRij = eerste && r.Count > 0 && (r[0].Trim().Equals("Woord", StringComparison.OrdinalIgnoreCase) || r[0].Trim().Equals("Word", StringComparison.OrdinalIgnoreCase));
                 eerste = false;
                 if (kopRij || r.Count == 0) continue;
                 string zin = r[0].Trim().Replace("=", "");

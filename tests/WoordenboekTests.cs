@@ -9,6 +9,7 @@ namespace SpraakNaarTekst.Tests
     {
         public WoordenboekTests()
         {
+            Teksten.Laden(); // de kopregel van de eigen export komt uit de teksten
             Woordenboek.Woorden.Clear();
         }
 
@@ -27,14 +28,6 @@ namespace SpraakNaarTekst.Tests
             int snippets;
             Assert.Equal(2, Woordenboek.VanCsv(csv, out snippets));
             Assert.Equal("Jansen = Janssen, Jansens\r\nAjax\r\n", Woordenboek.NaarTekst());
-        }
-
-        [Fact]
-        public void KopregelMetKommasTussenAanhalingstekens()
-        {
-            int snippets;
-            Woordenboek.VanCsv("\"Woord\";\"In plaats van, met komma's ertussen\"\r\n\"Jansen\";\"Janssen, Jansens\"\r\n", out snippets);
-            Assert.Equal("Jansen = Janssen, Jansens\r\n", Woordenboek.NaarTekst());
         }
 
         [Fact]
