@@ -47,12 +47,16 @@ namespace SpraakNaarTekst.Tests
         }
 
         [Fact]
-        public void EenAndereToetsBijCtrlShiftIsGeenDictaat()
+        public void CtrlShiftMetEenAndereToetsOfEvenGetiktIsGeenDictaat()
         {
             Sneltoetsen.Keuze ctrlShift = Sneltoetsen.HoudToetsen[0];
             Assert.False(Dicteerder.AndereToets(ctrlShift, Neer(162, 160, 17, 16)));
             Assert.True(Dicteerder.AndereToets(ctrlShift, Neer(162, 160, 17, 16, 37)));
             Assert.False(Dicteerder.AndereToets(Sneltoetsen.HoudToetsen.First(k => k.Id == "f12"), Neer(123, 65)));
+            // Een korte tik op Ctrl+Shift begint niets, F12 meteen.
+            Assert.False(Dicteerder.MagBeginnen(ctrlShift, 0.1));
+            Assert.True(Dicteerder.MagBeginnen(ctrlShift, 0.3));
+            Assert.True(Dicteerder.MagBeginnen(Sneltoetsen.HoudToetsen.First(k => k.Id == "f12"), 0));
         }
 
         [Fact]
