@@ -46,7 +46,6 @@ namespace SpraakNaarTekst
             bijwerken.StartUpdateControle();
             updateKlok.Tick += (s, e) => bijwerken.WerkUpdateControleBij();
             updateKlok.Start();
-            OpslagVenster.Volg(this);
 
             Vul();
             Shown += (s, e) => BijTonen();
@@ -182,6 +181,8 @@ namespace SpraakNaarTekst
             Hulp.WijzigingenNaUpdate(this, eersteStart);
             if (Modellen.Pad(Modellen.Gekozen) == null)
                 using (var v = new ModelVenster(true)) v.ShowDialog(this);
+            // Pas na de vensters van de eerste start: schijven die verschijnen.
+            OpslagVenster.Volg(this);
         }
 
         private void Sluiten(object sender, FormClosingEventArgs e)
