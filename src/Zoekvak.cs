@@ -1,9 +1,11 @@
-using System;
-
 namespace SpraakNaarTekst
 {
+    // Tekst voor een zoekvak: zonder punt of ander slotteken aan het eind.
     internal static class Zoekvak
     {
-        public static string Aanpassen(string tekst) { throw new NotImplementedException(); }
+        public static string Aanpassen(string tekst)
+        {
+            return (tekst ?? "").Trim().TrimEnd('.', '!', '?', '…', ' ');
+        }
     }
 }
