@@ -1,8 +1,9 @@
 # Stand-in voor de echte Whisper-spraakmodellen, die hier niet te downloaden zijn.
 # Schrijft een Whisper-model in het (oude) ggml-formaat van whisper.cpp met willekeurige
 # gewichten (vaste seed): een laag, breedte 32, een kop; zo'n 4 MB. Whisper.net laadt en
-# draait het als een echt model. De tekst die eruit komt is onzin, maar wel berekend uit
-# de audio: Nederlands ogende woorden van lettergrepen.
+# draait het als een echt model, in een fractie van een seconde. De tekst die eruit komt
+# is onzin, maar wel berekend uit de audio: een paar Nederlands ogende woorden per
+# venster van 30 seconden, als segment van 0.00 tot ongeveer 2.00 s in dat venster.
 #
 # Gebruik: python3 stubs/maak-model.py <uitvoer.bin>
 #
@@ -15,15 +16,16 @@ import sys
 
 N_VOCAB, N_AUDIO_CTX, N_TEXT_CTX, N_MELS, N_FFT = 51865, 1500, 448, 80, 201
 N_STATE, N_HEAD, N_LAYER = 32, 1, 1
-N_TEKST = 50257  # gewone tokens (0..50256); whisper.cpp vult de speciale tokens zelf aan
-NL, NOSP, BEG = 50259 + 12, 50362, 50364  # <|nl|>, <|nospeech|>, tijdstempel 0.00
-import os
-EMB_SCHAAL = float(os.environ.get("EMB", "0.45"))
-LN_GEWICHT = float(os.environ.get("LNW", "10"))
-VAST = float(os.environ.get("VAST", "15"))
-TS_VOORKEUR = float(os.environ.get("TSV", "0.8"))
-TS_HELLING = float(os.environ.get("TSH", "1.5"))
-NL_VOORKEUR = float(os.environ.get("NLV", "3"))
+N_TEKST = 50257                 # gewone tokens 0..50256; whisper.cpp vult de speciale zelf aan
+EOT, NL, NOSP, BEG = 50257, 50259 + 12, 50362, 50364  # BEG = tijdstempel 0.00, dan per 0.02 s
+
+# Afstelling (zie embedding() hieronder).
+EMB, LN_GEWICHT = 0.05, 88.0    # klein in de invoer, groot in de uitvoer: geen herhaallus
+VAST = 15.0                     # h[0]: vaste waarde, maakt embedding[0] een voorkeur
+TS_VOORKEUR, TS_PIEK, TS_STEIL, TS_RUIS = 5.9, 100, 25.0, 0.2  # eind-tijdstempel rond 2.00 s
+MERK, EOT_MERK = 20.0, 80.0     # na een late tijdstempel komt <|endoftext|>
+NL_VOORKEUR = 8.0
+KRUIS_Q, KRUIS_O, POSITIE = 3.0, 2.0, 1.5  # scherpe, sterke kruisaandacht: tekst volgt audio
 
 rnd = random.Random(2024)
 
@@ -54,6 +56,37 @@ def willekeurig(n, schaal):
     return [rnd.gauss(0.0, schaal) for _ in range(n)]
 
 
+def embedding(t, s):
+    """Rij t van decoder.token_embedding: [voorkeur, merk, willekeurig...].
+
+    De decoder kiest het token met de grootste embedding . h, h = decoder.ln(x). Daarin is
+    h[0] vast (VAST), dus embedding[0] is een vaste voorkeur voor het token. Dimensie 1
+    van x is precies embedding[1] van het invoertoken (niets anders schrijft erin): een merk
+    op late tijdstempels, waarop <|endoftext|> sterk reageert. Zo loopt elk venster van
+    30 s: tijdstempel 0.00, een paar woorden (na elk woord is de kans op een tijdstempel
+    zo'n 20%), een tijdstempel rond TS_PIEK (2 s), <|endoftext|>. Eindigt een venster op
+    een losse tijdstempel, dan slaat whisper.cpp de rest van dat venster over.
+    """
+    if t < 256:                      # losse bytes: nooit kiezen, uitvoer bestaat uit woorden
+        return [0.0] * s
+    voorkeur, merk, schaal = 0.0, 0.0, EMB
+    if t >= BEG:
+        k = t - BEG
+        if k == 0:                   # begin van een stukje: liefst 0.00
+            voorkeur = TS_VOORKEUR - 1
+        else:                        # einde: rond PIEK, en nooit 0.00
+            voorkeur = TS_VOORKEUR - abs(k - TS_PIEK) / TS_STEIL
+            merk = MERK if k > 50 else 0.0
+        schaal *= TS_RUIS
+    elif t == EOT:
+        merk = EOT_MERK
+    elif t == NOSP:
+        voorkeur = -2.0
+    elif t == NL:                    # taalherkenning: liefst Nederlands
+        voorkeur = NL_VOORKEUR
+    return [voorkeur, merk] + willekeurig(s - 2, schaal)
+
+
 def schrijf(pad):
     s = N_STATE
     with open(pad, "wb") as uit:
@@ -64,10 +97,9 @@ def schrijf(pad):
         # Mel-filters: driehoeken over het spectrum, n_mel x n_fft.
         uit.write(struct.pack("<ii", N_MELS, N_FFT))
         for m in range(N_MELS):
-            midden = (m + 1) * (N_FFT - 1) / (N_MELS + 1)
-            breed = (N_FFT - 1) / (N_MELS + 1)
-            rij = [max(0.0, 1.0 - abs(f - midden) / breed) for f in range(N_FFT)]
-            uit.write(struct.pack("<%df" % N_FFT, *rij))
+            midden, breed = (m + 1) * (N_FFT - 1) / (N_MELS + 1), (N_FFT - 1) / (N_MELS + 1)
+            uit.write(struct.pack("<%df" % N_FFT, *[max(0.0, 1.0 - abs(f - midden) / breed)
+                                                   for f in range(N_FFT)]))
 
         # Woordenlijst: eerst de 256 losse bytes (" " daarbij), dan unieke woorden.
         uit.write(struct.pack("<i", N_TEKST))
@@ -76,68 +108,61 @@ def schrijf(pad):
             token = bytes([i]) if i < 256 else next(bron)
             uit.write(struct.pack("<i", len(token)) + token)
 
-        def lin(naam, n_in, n_uit, bias=True, schaal=1.0):  # 2-D gewicht in f16, bias in f32
-            tensor(uit, naam + ".weight", [n_in, n_uit], True, willekeurig(n_in * n_uit, schaal * n_in ** -0.5))
+        def lin(naam, n_in, n_uit, bias=True, schaal=1.0, vrij=()):
+            """2-D gewicht in f16, bias in f32; in de uitgangen 'vrij' schrijft hij niets."""
+            w = willekeurig(n_in * n_uit, schaal * n_in ** -0.5)
+            b = [0.0] * n_uit if naam.startswith("encoder") else willekeurig(n_uit, 0.02)
+            for o in vrij:
+                w[o * n_in:(o + 1) * n_in] = [0.0] * n_in
+                b[o] = 0.0
+            tensor(uit, naam + ".weight", [n_in, n_uit], True, w)
             if bias:
-                tensor(uit, naam + ".bias", [n_uit], False, willekeurig(n_uit, 0.02))
+                tensor(uit, naam + ".bias", [n_uit], False, b)
 
         def norm(naam):
             tensor(uit, naam + ".weight", [s], False, [1.0] * s)
             tensor(uit, naam + ".bias", [s], False, [0.0] * s)
 
-        def aandacht(naam, q=1.0, o=1.0):
-            lin(naam + ".query", s, s, schaal=q)
-            lin(naam + ".key", s, s, bias=False)
-            lin(naam + ".value", s, s)
-            lin(naam + ".out", s, s, schaal=o)
+        def blok(naam, kruis=False):
+            vrij = (0, 1) if naam.startswith("decoder") else ()
+            aandacht = [("attn", 1.0, 1.0)] + ([("cross_attn", KRUIS_Q, KRUIS_O)] if kruis else [])
+            for a, q, o in aandacht:
+                lin(naam + "." + a + ".query", s, s, schaal=q)
+                lin(naam + "." + a + ".key", s, s, bias=False)
+                lin(naam + "." + a + ".value", s, s)
+                lin(naam + "." + a + ".out", s, s, schaal=o, vrij=vrij)
+                norm(naam + "." + a + "_ln")
+            lin(naam + ".mlp.0", s, 4 * s)
+            lin(naam + ".mlp.2", 4 * s, s, vrij=vrij)
+            norm(naam + ".mlp_ln")
 
-        def mlp(blok):
-            lin(blok + ".mlp.0", s, 4 * s)
-            lin(blok + ".mlp.2", 4 * s, s)
-            norm(blok + ".mlp_ln")
-
-        # Encoder
-        tensor(uit, "encoder.positional_embedding", [s, N_AUDIO_CTX], False, willekeurig(s * N_AUDIO_CTX, 0.1))
-        tensor(uit, "encoder.conv1.weight", [3, N_MELS, s], True, willekeurig(3 * N_MELS * s, (3 * N_MELS) ** -0.5))
-        tensor(uit, "encoder.conv1.bias", [1, s], False, willekeurig(s, 0.02))
+        # Encoder zonder biases en positie, en elk filter van conv1 telt op tot nul: stilte
+        # (een vlak spectrum) wordt zo overal precies nul en de decoder kijkt naar de spraak.
+        conv1 = []
+        for _ in range(s):
+            filt = willekeurig(3 * N_MELS, (3 * N_MELS) ** -0.5)
+            conv1 += [w - sum(filt) / len(filt) for w in filt]
+        tensor(uit, "encoder.positional_embedding", [s, N_AUDIO_CTX], False, [0.0] * (s * N_AUDIO_CTX))
+        tensor(uit, "encoder.conv1.weight", [3, N_MELS, s], True, conv1)
+        tensor(uit, "encoder.conv1.bias", [1, s], False, [0.0] * s)
         tensor(uit, "encoder.conv2.weight", [3, s, s], True, willekeurig(3 * s * s, (3 * s) ** -0.5))
-        tensor(uit, "encoder.conv2.bias", [1, s], False, willekeurig(s, 0.02))
+        tensor(uit, "encoder.conv2.bias", [1, s], False, [0.0] * s)
         for i in range(N_LAYER):
-            blok = "encoder.blocks.%d" % i
-            aandacht(blok + ".attn")
-            norm(blok + ".attn_ln")
-            mlp(blok)
+            blok("encoder.blocks.%d" % i)
         norm("encoder.ln_post")
 
-        # Decoder. Woordkeuze = token_embedding . h met h = decoder.ln(x). Dimensie 0 van h is
-        # vast (ln: gewicht 0, bias VAST), zodat dimensie 0 van een token-embedding een vaste
-        # voorkeur voor dat token geeft: tijdstempels krijgen er een (hoe later, hoe meer), zodat
-        # een segment na een paar woorden eindigt; <|nospeech|> krijgt een afkeer, "nl" een
-        # voorkeur bij taalherkenning. De 256 losse bytes krijgen een nul-embedding: die worden
-        # nooit gekozen, de uitvoer bestaat uit woorden.
-        tensor(uit, "decoder.positional_embedding", [s, N_TEXT_CTX], False, willekeurig(s * N_TEXT_CTX, float(os.environ.get("PE", "1"))))
+        # Decoder
+        pe = []
+        for _ in range(N_TEXT_CTX):
+            pe += [0.0, 0.0] + willekeurig(s - 2, POSITIE)
+        tensor(uit, "decoder.positional_embedding", [s, N_TEXT_CTX], False, pe)
         emb = []
         for t in range(N_VOCAB):
-            if t < 256:
-                emb += [0.0] * s
-                continue
-            voorkeur = 0.0
-            if t >= BEG:
-                voorkeur = TS_VOORKEUR + TS_HELLING * (t - BEG) / (N_VOCAB - BEG)
-            elif t == NOSP:
-                voorkeur = -2.0
-            elif t == NL:
-                voorkeur = NL_VOORKEUR
-            emb += [voorkeur] + willekeurig(s - 1, EMB_SCHAAL)
+            emb += embedding(t, s)
         tensor(uit, "decoder.token_embedding.weight", [s, N_VOCAB], True, emb)
         for i in range(N_LAYER):
-            blok = "decoder.blocks.%d" % i
-            aandacht(blok + ".attn")
-            norm(blok + ".attn_ln")
-            aandacht(blok + ".cross_attn", float(os.environ.get("XQ", "1")), float(os.environ.get("XO", "1")))
-            norm(blok + ".cross_attn_ln")
-            mlp(blok)
-        tensor(uit, "decoder.ln.weight", [s], False, [0.0] + [LN_GEWICHT] * (s - 1))
+            blok("decoder.blocks.%d" % i, kruis=True)
+        tensor(uit, "decoder.ln.weight", [s], False, [0.0, 1.0] + [LN_GEWICHT] * (s - 2))
         tensor(uit, "decoder.ln.bias", [s], False, [VAST] + [0.0] * (s - 1))
 
 
