@@ -22,7 +22,7 @@ namespace SpraakNaarTekst
         {
             using (Form venster = new Form())
             {
-                venster.Text = Teksten.Kaal(Teksten.T("TitleChooseFile"));
+                venster.Text = Teksten.Kaal(Teksten.T("MiTranscribeFile"));
                 venster.Font = new Font("Segoe UI", 12);
                 venster.StartPosition = FormStartPosition.CenterParent;
                 venster.FormBorderStyle = FormBorderStyle.FixedDialog;
