@@ -29,18 +29,13 @@ namespace SpraakNaarTekst
                 venster.MinimizeBox = false;
                 venster.MaximizeBox = false;
                 venster.ShowInTaskbar = false;
-                venster.AutoSize = true;
-                venster.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+                venster.ClientSize = new Size(600, 164);
 
-                FlowLayoutPanel paneel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(16), WrapContents = false };
-                paneel.Controls.Add(new Label { Text = Teksten.T("LblChooseFile"), AutoSize = true, MaximumSize = new Size(560, 0), Margin = new Padding(0, 0, 0, 12) });
-                FlowLayoutPanel knoppen = new FlowLayoutPanel { AutoSize = true };
-                Button bladeren = new Button { Text = Teksten.T("BtnBrowse"), AutoSize = true, MinimumSize = new Size(110, 44) };
-                Button plekken = new Button { Text = Teksten.T("BtnPlaces"), AutoSize = true, MinimumSize = new Size(110, 44) };
-                Button annuleren = new Button { Text = Teksten.T("BtnCancel"), AutoSize = true, MinimumSize = new Size(110, 44), DialogResult = DialogResult.Cancel };
-                knoppen.Controls.AddRange(new Control[] { bladeren, plekken, annuleren });
-                paneel.Controls.Add(knoppen);
-                venster.Controls.Add(paneel);
+                Label uitleg = new Label { Text = Teksten.T("LblChooseFile"), Location = new Point(16, 16), Size = new Size(568, 76) };
+                Button bladeren = new Button { Text = Teksten.T("BtnBrowse"), Location = new Point(16, 104), AutoSize = true, MinimumSize = new Size(176, 44) };
+                Button plekken = new Button { Text = Teksten.T("BtnPlaces"), Location = new Point(200, 104), AutoSize = true, MinimumSize = new Size(176, 44) };
+                Button annuleren = new Button { Text = Teksten.T("BtnCancel"), Location = new Point(384, 104), AutoSize = true, MinimumSize = new Size(176, 44), DialogResult = DialogResult.Cancel };
+                venster.Controls.AddRange(new Control[] { uitleg, bladeren, plekken, annuleren });
                 venster.CancelButton = annuleren;
 
                 string gekozen = null;
