@@ -219,7 +219,7 @@ namespace SpraakNaarTekst
         {
             tekst = tekst.TrimStart('\uFEFF');
             int eind = tekst.IndexOf('\n');
-            string kop = eind < 0 ? tekst : tekst.Substring(0, eind);
+            string kop = Regex.Replace(eind < 0 ? tekst : tekst.Substring(0, eind), "\"[^\"]*\"", ""); // tussen aanhalingstekens telt niet
             char scheiding = kop.Count(delegate(char c) { return c == ';'; }) > kop.Count(delegate(char c) { return c == ','; }) ? ';' : ',';
             List<List<string>> uit = new List<List<string>>();
             List<string> rij = new List<string>();
