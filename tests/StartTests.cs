@@ -14,6 +14,7 @@ namespace SpraakNaarTekst.Tests
         public void ProgrammaStartMetHoofdvenster()
         {
             string model = Path.Combine(Modellen.MapOpComputer, Modellen.Gekozen.Bestand);
+            Directory.CreateDirectory(Modellen.MapOpComputer);
             if (Modellen.Pad(Modellen.Gekozen) == null)
                 Proces.Draai("python3", "\"" + Path.Combine(Map.Bron, "stubs", "maak-model.py") + "\" \"" + model + "\"", 60000);
             long begin = File.Exists(Logboek.Bestand) ? new FileInfo(Logboek.Bestand).Length : 0;
