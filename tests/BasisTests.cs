@@ -77,17 +77,4 @@ namespace SpraakNaarTekst.Tests
         }
     }
 
-    // De map van de broncode, gezocht vanaf de testmap.
-    internal static class Map
-    {
-        public static string Bron
-        {
-            get
-            {
-                string map = AppDomain.CurrentDomain.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(map, "src"))) map = Path.GetDirectoryName(map.TrimEnd('/', '\\'));
-                return map;
-            }
-        }
-    }
 }

@@ -13,38 +13,21 @@ namespace SpraakNaarTekst.Tests
         [Fact]
         public void HoudtoetsNeemtOpSchrijftUitEnPlakt()
         {
-            Directory.CreateDirectory(Modellen.MapOpComputer);
-            if (Modellen.Pad(Modellen.Gekozen) == null)
-                Proces.Draai("python3", "\"" + Path.Combine(Map.Bron, "stubs", "maak-model.py") + "\" \"" + Path.Combine(Modellen.MapOpComputer, Modellen.Gekozen.Bestand) + "\"", 60000);
             string map = Path.Combine(Path.GetTempPath(), "snt-dicteer-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(map);
             Proces.Draai("espeak-ng", "-v nl -w \"" + Path.Combine(map, "a.wav") + "\" \"Goedemorgen, dit is een proef van het dicteren.\"", 30000);
             Proces.Draai("sox", "\"" + Path.Combine(map, "a.wav") + "\" -r 16000 -c 1 -b 16 \"" + Path.Combine(map, "b.wav") + "\"", 30000);
-            long begin = File.Exists(Logboek.Bestand) ? new FileInfo(Logboek.Bestand).Length : 0;
-
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Mappen.Programma, "Spraak naar tekst.exe") + "\" --proefstart")
-                { UseShellExecute = false, WorkingDirectory = Mappen.Programma };
-            start.EnvironmentVariables["SNT_MICROFOON_WAV"] = Path.Combine(map, "b.wav");
-            string log = "";
-            using (Process p = Process.Start(start))
+            long begin = Proces.LogLengte;
+            string log = "", venster;
+            using (Process p = Proces.Programma(Path.Combine(map, "b.wav"), out venster))
             {
                 try
                 {
-                    string venster = "";
-                    for (int i = 0; i < 60 && venster.Length == 0; i++)
-                    {
-                        Thread.Sleep(500);
-                        venster = Proces.Draai("xdotool", "search --onlyvisible --name \"^Spraak naar tekst$\"", 10000).Trim();
-                    }
                     Proces.Draai("xdotool", "windowfocus --sync " + venster.Split('\n')[0] + " sleep 1 keydown Control_L Shift_L sleep 3.5 keyup Shift_L Control_L", 20000);
                     for (int i = 0; i < 60 && !log.Contains("Geplakt:") && !log.Contains(" Fout "); i++)
                     {
                         Thread.Sleep(500);
-                        using (var f = new FileStream(Logboek.Bestand, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                        {
-                            f.Position = begin;
-                            log = new StreamReader(f).ReadToEnd();
-                        }
+                        log = Proces.Log(begin);
                     }
                 }
                 finally { p.Kill(); }

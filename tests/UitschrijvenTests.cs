@@ -127,7 +127,8 @@ namespace SpraakNaarTekst.Tests
         [Fact]
         public void TestUitschrijvenSchrijftDeTekstOfDeFout()
         {
-            string map = Path.GetDirectoryName(Proef.Model);
+            string map = Path.Combine(Path.GetTempPath(), "snt-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(map);
             string wav = Path.Combine(map, "spraak.wav");
             File.WriteAllBytes(wav, Opname.Wav(Proef.Pcm(Proef.Spraak()), 16000));
             string uit = Path.Combine(map, "uit.txt");
@@ -157,24 +158,20 @@ namespace SpraakNaarTekst.Tests
 
     internal static class Proef
     {
-        private static string model;
-
-        // Een klein model met willekeurige gewichten (stubs/maak-model.py), één keer per testrun.
+        // Een klein model met willekeurige gewichten (stubs/maak-model.py) onder de naam van het
+        // gekozen model in de eigen modelmap, zoals het programma het zoekt; één keer per testrun.
         public static string Model
         {
             get
             {
                 lock (typeof(Proef))
                 {
-                    if (model != null) return model;
-                    string map = Path.Combine(Path.GetTempPath(), "snt-model-" + Guid.NewGuid().ToString("N"));
-                    Directory.CreateDirectory(map);
-                    string pad = Path.Combine(map, "ggml-small.bin");
-                    var info = new ProcessStartInfo("python3", "\"" + Path.Combine(Map.Bron, "stubs", "maak-model.py") + "\" \"" + pad + "\"")
-                    { UseShellExecute = false };
-                    using (Process p = Process.Start(info)) p.WaitForExit();
+                    string pad = Path.Combine(Modellen.MapOpComputer, Modellen.Gekozen.Bestand);
+                    if (File.Exists(pad)) return pad;
+                    Directory.CreateDirectory(Modellen.MapOpComputer);
+                    Proces.Draai("python3", "\"" + Path.Combine(Map.Bron, "stubs", "maak-model.py") + "\" \"" + pad + "\"", 60000);
                     Assert.True(File.Exists(pad));
-                    return model = pad;
+                    return pad;
                 }
             }
         }
