@@ -9,9 +9,8 @@ namespace SpraakNaarTekst.Tests
     public class DicteerderTests
     {
         // Als een gebruiker: het programma draait, de stand-in-microfoon speelt gesproken Nederlands,
-        // xdotool houdt Ctrl+Shift vast. De tekst wordt uitgeschreven, geplakt en geteld.
-        [Fact]
-        public void HoudtoetsNeemtOpSchrijftUitEnPlakt()
+        // xdotool drukt de toetsen. Geeft wat het logboek daarna schreef.
+        private static string Dicteer(string toetsen)
         {
             string map = Path.Combine(Path.GetTempPath(), "snt-dicteer-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(map);
@@ -23,7 +22,7 @@ namespace SpraakNaarTekst.Tests
             {
                 try
                 {
-                    Proces.Draai("xdotool", "windowfocus --sync " + venster.Split('\n')[0] + " sleep 1 keydown Control_L Shift_L sleep 3.5 keyup Shift_L Control_L", 20000);
+                    Proces.Draai("xdotool", "windowfocus --sync " + venster.Split('\n')[0] + " sleep 1 " + toetsen, 20000);
                     for (int i = 0; i < 60 && !log.Contains("Geplakt:") && !log.Contains(" Fout "); i++)
                     {
                         Thread.Sleep(500);
@@ -32,9 +31,25 @@ namespace SpraakNaarTekst.Tests
                 }
                 finally { p.Kill(); }
             }
-            Assert.Contains("Dicteren: Opname gestart met de houdtoets.", log);
             Assert.Contains("Dicteren: Geplakt:", log);
             Assert.DoesNotContain(" Fout ", log);
+            return log;
+        }
+
+        // De tekst wordt uitgeschreven, geplakt en geteld.
+        [Fact]
+        public void HoudtoetsNeemtOpSchrijftUitEnPlakt()
+        {
+            Assert.Contains("Dicteren: Opname gestart met de houdtoets.", Dicteer("keydown Control_L Shift_L sleep 3.5 keyup Shift_L Control_L"));
+        }
+
+        // Ctrl+Alt+Spatie start, nog eens stopt; de vervanger van user32 bezorgt WM_HOTKEY.
+        [Fact]
+        public void VasteToetsStartEnStoptHetDictaat()
+        {
+            string log = Dicteer("key ctrl+alt+space sleep 3.5 key ctrl+alt+space");
+            Assert.Contains("Dicteren: Opname gestart met de vaste toets.", log);
+            Assert.DoesNotContain("Vanzelf gestopt", log);
         }
 
         private static System.Func<int, bool> Neer(params int[] toetsen)

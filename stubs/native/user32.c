@@ -1,16 +1,19 @@
 /* Vervanger van user32.dll voor Mono op Linux (alleen via de dllmap in App.config).
  * Toetsstand en vensterfocus komen uit X11, zodat xdotool onder Xvfb de houdtoets kan
  * vasthouden; keybd_event gaat via XTest naar het venster met de focus. RegisterHotKey
- * zegt alleen ja: Mono kan geen WM_HOTKEY bezorgen. Bouwen: gcc -shared -fPIC ... -lX11
+ * pakt de combinatie (XGrabKey) en stuurt bij elke druk WM_HOTKEY als ClientMessage
+ * _SWF_PostMessageAtom, die Mono's X11-driver als vensterbericht aflevert. Bouwen: gcc -shared -fPIC ... -lX11
  * (XTest uit libXtst.so.6, dat xdotool meebrengt, wordt pas bij keybd_event geladen). */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
+#include <X11/XKBlib.h>
 #include <X11/keysym.h>
 #include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <string.h>
 #include <sys/time.h>
+#include <unistd.h>
 
 static Display *scherm;
 static pthread_mutex_t slot = PTHREAD_MUTEX_INITIALIZER;
@@ -207,8 +210,111 @@ unsigned int GetWindowThreadProcessId(void *h, unsigned int *pid)
 /* X11 kent geen vensterstijlen zoals ES_MULTILINE. */
 int GetWindowLong(void *h, int index) { (void)h; (void)index; return 0; }
 
-int RegisterHotKey(void *h, int id, unsigned int mods, unsigned int vk) { (void)h; (void)id; (void)mods; (void)vk; return 1; }
-int UnregisterHotKey(void *h, int id) { (void)h; (void)id; return 1; }
+/* De geregistreerde sneltoetsen; mods zijn de MOD_-waarden: Alt 1, Ctrl 2, Shift 4. */
+#define MAX_SNEL 16
+static struct { Window w; int id; unsigned int mods, vk; int neer; } snel[MAX_SNEL];
+static int aantalSnel, gewijzigd;
+
+static unsigned int XMods(unsigned int mods)
+{
+    return ((mods & 1) ? Mod1Mask : 0) | ((mods & 2) ? ControlMask : 0) | ((mods & 4) ? ShiftMask : 0);
+}
+
+static KeyCode Toets(unsigned int vk)
+{
+    KeySym a, b;
+    Keysyms((int)vk, &a, &b);
+    return a == NoSymbol ? 0 : XKeysymToKeycode(scherm, a);
+}
+
+/* Binnen Begin/Einde: de combinaties opnieuw pakken op het hoofdvenster, ook met Caps Lock
+ * (LockMask) en Num Lock (Mod2Mask) aan. */
+static void Pak(void)
+{
+    Window root = DefaultRootWindow(scherm);
+    XUngrabKey(scherm, AnyKey, AnyModifier, root);
+    for (int i = 0; i < aantalSnel; i++)
+        for (unsigned int soort = 0; soort < 4; soort++)
+            if (Toets(snel[i].vk))
+                XGrabKey(scherm, Toets(snel[i].vk), XMods(snel[i].mods) | ((soort & 1) ? LockMask : 0) | ((soort & 2) ? Mod2Mask : 0),
+                    root, False, GrabModeAsync, GrabModeAsync);
+}
+
+/* Een draad leest de toetsen van de gepakte combinaties en stuurt bij elke druk (niet bij
+ * herhalen: MOD_NOREPEAT) WM_HOTKEY naar het venster: een ClientMessage _SWF_PostMessageAtom
+ * met venster, bericht, wParam (id) en lParam (modifiers, toets), die Mono als vensterbericht aflevert. */
+static void *Bewaak(void *arg)
+{
+    (void)arg;
+    for (;;)
+    {
+        usleep(10000);
+        if (!Begin()) continue;
+        if (gewijzigd)
+        {
+            XkbSetDetectableAutoRepeat(scherm, True, NULL);
+            Pak();
+            gewijzigd = 0;
+        }
+        while (XPending(scherm))
+        {
+            XEvent e;
+            XNextEvent(scherm, &e);
+            if (e.type != KeyPress && e.type != KeyRelease) continue;
+            for (int i = 0; i < aantalSnel; i++)
+            {
+                if (e.xkey.keycode != Toets(snel[i].vk)) continue;
+                if (e.type == KeyRelease) { snel[i].neer = 0; continue; }
+                if (snel[i].neer || (e.xkey.state & (Mod1Mask | ControlMask | ShiftMask)) != XMods(snel[i].mods)) continue;
+                snel[i].neer = 1;
+                XEvent b;
+                memset(&b, 0, sizeof b);
+                b.xclient.type = ClientMessage;
+                b.xclient.window = snel[i].w;
+                b.xclient.message_type = XInternAtom(scherm, "_SWF_PostMessageAtom", False);
+                b.xclient.format = 32;
+                b.xclient.data.l[0] = (long)snel[i].w;
+                b.xclient.data.l[1] = 0x0312; /* WM_HOTKEY */
+                b.xclient.data.l[2] = snel[i].id;
+                b.xclient.data.l[3] = (long)((snel[i].vk << 16) | snel[i].mods);
+                XSendEvent(scherm, snel[i].w, False, 0, &b);
+            }
+        }
+        Einde();
+    }
+    return NULL;
+}
+
+int UnregisterHotKey(void *h, int id)
+{
+    int weg = 0;
+    pthread_mutex_lock(&slot);
+    for (int i = 0; i < aantalSnel; i++)
+        if (snel[i].w == (Window)(uintptr_t)h && snel[i].id == id) { snel[i--] = snel[--aantalSnel]; weg = gewijzigd = 1; }
+    pthread_mutex_unlock(&slot);
+    return weg;
+}
+
+int RegisterHotKey(void *h, int id, unsigned int mods, unsigned int vk)
+{
+    static int bewaakt;
+    pthread_t draad;
+    int gelukt = 0;
+    pthread_mutex_lock(&slot);
+    if (aantalSnel < MAX_SNEL)
+    {
+        snel[aantalSnel].w = (Window)(uintptr_t)h;
+        snel[aantalSnel].id = id;
+        snel[aantalSnel].mods = mods & 7;
+        snel[aantalSnel].vk = vk;
+        snel[aantalSnel++].neer = 0;
+        gewijzigd = 1;
+        if (!bewaakt) bewaakt = pthread_create(&draad, NULL, Bewaak, NULL) == 0;
+        gelukt = bewaakt;
+    }
+    pthread_mutex_unlock(&slot);
+    return gelukt;
+}
 
 void keybd_event(unsigned char vk, unsigned char scan, unsigned int vlaggen, uintptr_t extra)
 {
