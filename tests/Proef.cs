@@ -32,13 +32,14 @@ namespace SpraakNaarTekst.Tests
             }
         }
 
-        // Start het programma (proefstart, met een model zodat het modelvenster niet komt) en
-        // wacht op het hoofdvenster; venster is leeg als het niet kwam.
-        public static Process Programma(string microfoon, out string venster)
+        // Start het programma (proefstart, met een model zodat het modelvenster niet komt) uit
+        // zijn map of uit map, en wacht op het hoofdvenster; venster is leeg als het niet kwam.
+        public static Process Programma(string microfoon, out string venster, string map = null)
         {
             string model = Proef.Model;
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Mappen.Programma, "Spraak naar tekst.exe") + "\" --proefstart")
-                { UseShellExecute = false, WorkingDirectory = Mappen.Programma };
+            map = map ?? Mappen.Programma;
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(map, "Spraak naar tekst.exe") + "\" --proefstart")
+                { UseShellExecute = false, WorkingDirectory = map };
             if (microfoon != null) start.EnvironmentVariables["SNT_MICROFOON_WAV"] = microfoon;
             Process p = Process.Start(start);
             venster = "";

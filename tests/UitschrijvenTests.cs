@@ -138,6 +138,12 @@ namespace SpraakNaarTekst.Tests
             Assert.NotEqual("", tekst.Trim());
             Assert.DoesNotContain("FOUT", tekst);
 
+            // Een MP3 gaat door ffmpeg.exe naast het programma.
+            string mp3 = Path.Combine(map, "spraak.mp3");
+            Proces.Draai("ffmpeg", "-v error -i \"" + wav + "\" \"" + mp3 + "\"", 30000);
+            Assert.Equal(0, Start(mp3, uit));
+            Assert.DoesNotContain("FOUT", File.ReadAllText(uit));
+
             Assert.Equal(1, Start(Path.Combine(map, "weg.wav"), uit));
             Assert.StartsWith("FOUT: System.IO.FileNotFoundException", File.ReadAllText(uit));
         }
