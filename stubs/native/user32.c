@@ -234,10 +234,12 @@ static void Pak(void)
     Window root = DefaultRootWindow(scherm);
     XUngrabKey(scherm, AnyKey, AnyModifier, root);
     for (int i = 0; i < aantalSnel; i++)
-        for (unsigned int soort = 0; soort < 4; soort++)
-            if (Toets(snel[i].vk))
-                XGrabKey(scherm, Toets(snel[i].vk), XMods(snel[i].mods) | ((soort & 1) ? LockMask : 0) | ((soort & 2) ? Mod2Mask : 0),
-                    root, False, GrabModeAsync, GrabModeAsync);
+    {
+        KeyCode k = Toets(snel[i].vk);
+        for (unsigned int soort = 0; k && soort < 4; soort++)
+            XGrabKey(scherm, k, XMods(snel[i].mods) | ((soort & 1) ? LockMask : 0) | ((soort & 2) ? Mod2Mask : 0),
+                root, False, GrabModeAsync, GrabModeAsync);
+    }
 }
 
 /* Een draad leest de toetsen van de gepakte combinaties en stuurt bij elke druk (niet bij
