@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -329,7 +330,7 @@ namespace SpraakNaarTekst
                 regels.Add("start \"\" \"" + exe + "\"");
                 regels.Add(":einde");
                 regels.Add("(goto) 2>nul & rd /s /q \"" + werk + "\" 2>nul & del \"%~f0\" 2>nul");
-                File.WriteAllLines(bat, regels, Encoding.Default);
+                File.WriteAllLines(bat, regels, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage)); // cmd leest in de OEM-codetabel
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(ProgrammaLijst));

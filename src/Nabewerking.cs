@@ -32,6 +32,9 @@ namespace SpraakNaarTekst
         {
             if (string.IsNullOrEmpty(prompt)) return tekst;
 
+            // Is de hele tekst gelijk aan de prompt, dan is er niets gedicteerd.
+            if (Kaal(tekst) == Kaal(prompt)) return "";
+
             // Elke zin uit de prompt van twaalf tekens of langer die in de
             // tekst terugkomt, gaat eruit.
             foreach (string deel in Regex.Split(prompt, @"(?<=[.!?])\s+"))
@@ -40,9 +43,6 @@ namespace SpraakNaarTekst
                 if (zin.Length < 12) continue;
                 tekst = tekst.Replace(zin, "");
             }
-
-            // Is de hele tekst gelijk aan de prompt, dan is er niets gedicteerd.
-            if (Kaal(tekst) == Kaal(prompt)) return "";
 
             return tekst;
         }
@@ -171,9 +171,10 @@ namespace SpraakNaarTekst
         static string EmailAdressen(string tekst)
         {
             const string deel = @"[\p{L}\p{N}_%+-]+";
-            string adres = @"(" + deel + @"(?:\s*(?:\.|\bpunt\b)\s*" + deel + @")*)"
+            // Een punt in het adres staat tegen de woorden aan: een punt met een spatie erna sluit een zin af.
+            string adres = @"(" + deel + @"(?:(?:\.|\s*\bpunt\b\s*)" + deel + @")*)"
                          + @"\s*(?:@|\bapenstaartje\b|\bat\b)\s*"
-                         + @"(" + deel + @"(?:\s*(?:\.|\bpunt\b)\s*" + deel + @")+)";
+                         + @"(" + deel + @"(?:(?:\.|\s*\bpunt\b\s*)" + deel + @")+)";
             return Regex.Replace(tekst, adres, delegate (Match m)
             {
                 Func<string, string> f = delegate (string x)

@@ -39,6 +39,7 @@ namespace SpraakNaarTekst
             {
                 venster.Text = Kaal(T("BtnPlaces"));
                 venster.Font = new Font("Segoe UI", 12);
+                venster.Disposed += delegate { venster.Font.Dispose(); };
                 venster.StartPosition = FormStartPosition.CenterScreen;
                 venster.FormBorderStyle = FormBorderStyle.FixedDialog;
                 venster.MinimizeBox = false;

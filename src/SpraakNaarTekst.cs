@@ -19,6 +19,7 @@ namespace SpraakNaarTekst
         private readonly System.Windows.Forms.Timer klok = new System.Windows.Forms.Timer { Interval = 1000 };
         private JaeLoopback opname;
         private int stilteSeconden;
+        private bool starten;
         public string Bestand;
 
         public ComputerGeluidVenster()
@@ -107,6 +108,7 @@ namespace SpraakNaarTekst
 
         private void Begin()
         {
+            if (starten) return; // nog een klik terwijl de opname start
             Instellingen.Zet("ZonderSchermlezer", zonderSchermlezer.Checked);
             Instellingen.Bewaar();
 
@@ -128,12 +130,14 @@ namespace SpraakNaarTekst
             var l = new JaeLoopback();
             l.Start(Bestand, 16000, 1, sluit, 0);
             // even wachten tot de opname echt loopt, zo weet je zeker dat er niets mist
+            starten = true;
             DateTime tot = DateTime.Now.AddSeconds(6);
             while (l.Running && !l.Started && DateTime.Now < tot)
             {
                 Application.DoEvents();
                 Thread.Sleep(40);
             }
+            starten = false;
             if (!l.Started)
             {
                 string reden = l.Error;

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -46,6 +48,9 @@ namespace SpraakNaarTekst.Tests
 
             Assert.Equal(new[] { "Het regent vandaag.", "maar niet hard." }, stukken.Select(s => s.Tekst));
             Assert.Equal("Het regent vandaag, maar niet hard.", UitschrijfVenster.AlsTekst(stukken));
+            // Een gedicteerd e-mailadres wordt aaneengeschreven; "at" voor het eind van een zin niet.
+            Assert.Equal("Mail jan.jansen@gmail.com.", Nabewerking.Schoon("Mail jan punt jansen at gmail punt com.", null));
+            Assert.Equal("We arrived at home. Then we left.", Nabewerking.Schoon("We arrived at home. Then we left.", null));
         }
 
         [Fact]
@@ -81,6 +86,53 @@ namespace SpraakNaarTekst.Tests
             }
         }
 
+        // Als een gebruiker: Bestand > Computergeluid opnemen, twee keer snel op Start (de tweede klik
+        // valt in het wachten tot de opname loopt en start niets), na drie seconden stoppen en uitschrijven.
+        [Fact]
+        public void ComputergeluidWordtOpgenomenEnUitgeschreven()
+        {
+            string map = Path.Combine(Path.GetTempPath(), "snt-proef-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(map);
+            string wav = Path.Combine(map, "b.wav");
+            Proces.Draai("espeak-ng", "-v nl -w \"" + Path.Combine(map, "a.wav") + "\" \"Goedemorgen, dit is een proef.\"", 30000);
+            // Met vijf minuten stilte erachter: de vervanger leest het even in voor de opname loopt.
+            Proces.Draai("sox", "\"" + Path.Combine(map, "a.wav") + "\" -r 16000 -c 1 -b 16 \"" + wav + "\" pad 0 300", 30000);
+            foreach (DriveInfo schijf in Opslag.Schijven()) Opslag.NietGebruiken.Add(Opslag.Serienummer(schijf));
+            Opslag.Bewaar();
+            Environment.SetEnvironmentVariable("SNT_COMPUTERGELUID_WAV", wav);
+            long begin = Proces.LogLengte;
+            string log = "", venster, knop = "";
+            try
+            {
+                using (Process p = Proces.Programma(null, out venster))
+                {
+                    try
+                    {
+                        Proces.Draai("xdotool", "windowfocus --sync " + venster.Split('\n')[0] + " key alt+f sleep 0.5 key c", 20000);
+                        for (int i = 0; i < 20 && knop.Length == 0; i++)
+                        {
+                            Thread.Sleep(500);
+                            knop = Proces.Draai("xdotool", "search --onlyvisible --name \"Start recording$\"", 10000).Trim().Split('\n')[0];
+                        }
+                        Proces.Draai("xdotool", "mousemove --window " + knop + " 5 5 click --repeat 2 --delay 20 1 sleep 3 click 1", 20000);
+                        for (int i = 0; i < 60 && !log.Contains("Uitschrijven: Klaar:") && !log.Contains("mislukt"); i++)
+                        {
+                            Thread.Sleep(500);
+                            log = Proces.Log(begin);
+                        }
+                    }
+                    finally { p.Kill(); }
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SNT_COMPUTERGELUID_WAV", null);
+                Directory.Delete(map, true);
+            }
+            Assert.Contains("Uitschrijven: Klaar: computergeluid-", log);
+            Assert.DoesNotContain("mislukt", log);
+        }
+
         [Fact]
         public void MapbewakerSlaatBestandenMetTekstErnaastOver()
         {
@@ -93,6 +145,12 @@ namespace SpraakNaarTekst.Tests
                 MethodInfo nogTeDoen = typeof(Mapbewaker).GetMethod("NogTeDoen", BindingFlags.NonPublic | BindingFlags.Static);
                 List<FileInfo> over = (List<FileInfo>)nogTeDoen.Invoke(null, new object[] { map });
                 Assert.Equal(new[] { "b.mp3", "d.M4A" }, over.Select(f => f.Name).OrderBy(n => n, StringComparer.Ordinal));
+
+                // Mislukt het werk aan een bestand, dan is het bij de volgende start weer aan de beurt.
+                MethodInfo klaar = typeof(Mapbewaker).GetMethod("Klaar", BindingFlags.NonPublic | BindingFlags.Instance);
+                klaar.Invoke(new Mapbewaker(null, () => false, () => { }), new object[] { over[0].FullName, over[0].Name + "|" + over[0].Length, null, "Schijf vol" });
+                Mapbewaker.Laden();
+                Assert.Equal(2, ((List<FileInfo>)nogTeDoen.Invoke(null, new object[] { map })).Count);
             }
             finally
             {

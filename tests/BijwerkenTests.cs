@@ -15,11 +15,11 @@ namespace SpraakNaarTekst.Tests
     {
         // Als een gebruiker: een kopie van het programma vindt op de achtergrond een nieuwere
         // versie op 127.0.0.1 en vraagt of die erop moet; na ja sluit het, zet cmd.exe de nieuwe
-        // bestanden over de oude en start het programma opnieuw.
+        // bestanden over de oude en start het programma opnieuw, ook in een map met een é.
         [Fact]
         public void UpdateWordtGeinstalleerdEnHetProgrammaStartOpnieuw()
         {
-            string map = Path.Combine(Path.GetTempPath(), "snt-bijwerken-" + Guid.NewGuid().ToString("N"));
+            string map = Path.Combine(Path.GetTempPath(), "snt-bijwerken-é-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(map);
             foreach (string bestand in Directory.GetFiles(Mappen.Programma, "*", SearchOption.AllDirectories))
             {

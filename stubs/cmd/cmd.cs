@@ -2,11 +2,13 @@
 // cmd.exe uit de huidige map; de bouw (Vervangers.targets) zet dit programma naast het
 // programma. Het voert het batchbestand uit dat het met /c krijgt, met alleen de opdrachten
 // die Bijwerken daarin schrijft: echo, title, set /a, if (errorlevel, geq, exist), goto,
-// tasklist | find, timeout, del, xcopy, start en rd. Een \ in een pad wordt een /; uitvoer
-// naar nul en die van find vallen weg.
+// tasklist | find, timeout, del, xcopy, start en rd. Net als cmd.exe leest het het bestand
+// in de OEM-codetabel, zonder een BOM te herkennen. Een \ in een pad wordt een /; uitvoer naar
+// nul en die van find vallen weg.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -23,7 +25,7 @@ internal static class Cmd
     {
         if (args.Length < 2 || !args[0].Equals("/c", StringComparison.OrdinalIgnoreCase)) return 1;
         bat = Path.GetFullPath(args[1]);
-        string[] regels = File.ReadAllLines(bat, Encoding.Default);
+        string[] regels = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage).GetString(File.ReadAllBytes(bat)).Split('\n');
         for (int i = 0; i < regels.Length; i++)
         {
             string label = Regel(regels[i]);

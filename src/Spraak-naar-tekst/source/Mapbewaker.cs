@@ -105,6 +105,7 @@ namespace SpraakNaarTekst {
 		private volatile bool stoppen;
 		private bool ffmpegGemeld;
 		private bool modelGemeld;
+		private readonly HashSet<string> mislukt = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // mislukt in deze sessie; pas bij de volgende start opnieuw
 
 		// Naam|grootte van de verwerkte bestanden
 		private static readonly HashSet<string> Gedaan = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -154,6 +155,7 @@ namespace SpraakNaarTekst {
 			Dictionary<string, string> nu = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			FileInfo kandidaat = null;
 			foreach (FileInfo f in bestanden.OrderBy(x => x.LastWriteTimeUtc)) {
+				if (mislukt.Contains(Sleutel(f))) continue;
 				string versie = f.Length + "|" + f.LastWriteTimeUtc.Ticks;
 				nu[f.FullName] = versie;
 				string vorige;
@@ -240,10 +242,11 @@ namespace SpraakNaarTekst {
 		}
 
 		private void Klaar(string pad, string sleutel, string tekst, string fout) {
-			Gedaan.Add(sleutel); // pas nu als klaar: de tekst naast het bestand is in Werk al geschreven
+			if (fout == null) Gedaan.Add(sleutel); // pas nu als klaar: de tekst naast het bestand is in Werk al geschreven
 			Bewaar();
 			string naam = Path.GetFileName(pad);
 			if (fout != null) {
+				mislukt.Add(sleutel); // niet als ‘Gedaan’: bij de volgende start gaat het weer terug
 				Geluidjes.Speel(Geluid.Fout, false);
 				Spraak.Zeg(string.Format(Teksten.T("ErrWatchFile"), naam, fout));
 				return;
