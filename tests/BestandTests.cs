@@ -148,7 +148,8 @@ namespace SpraakNaarTekst.Tests
 
                 // Mislukt het werk aan een bestand, dan is het bij de volgende start weer aan de beurt.
                 MethodInfo klaar = typeof(Mapbewaker).GetMethod("Klaar", BindingFlags.NonPublic | BindingFlags.Instance);
-                klaar.Invoke(new Mapbewaker(null, () => false, () => { }), new object[] { over[0].FullName, over[0].Name + "|" + over[0].Length, null, "Schijf vol" });
+                object sleutel = typeof(Mapbewaker).GetMethod("Sleutel", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { over[0] });
+                klaar.Invoke(new Mapbewaker(null, () => false, () => { }), new object[] { over[0].FullName, sleutel, null, "Schijf vol" });
                 Mapbewaker.Laden();
                 Assert.Equal(2, ((List<FileInfo>)nogTeDoen.Invoke(null, new object[] { map })).Count);
             }
