@@ -112,14 +112,14 @@ namespace SpraakNaarTekst
             Instellingen.Zet("ZonderSchermlezer", zonderSchermlezer.Checked);
             Instellingen.Bewaar();
 
-            int sluit = Process.GetCurrentProcess().Id;
+            int uitgesloten = Process.GetCurrentProcess().Id;
             string tekst = Teksten.T("TxtAllComputerAudio");
             if (zonderSchermlezer.Checked)
             {
                 Process lezer = Schermlezer();
                 if (lezer != null)
                 {
-                    sluit = lezer.Id;
+                    uitgesloten = lezer.Id;
                     tekst = string.Format(Teksten.T("TxtComputerAudioNoReader"), lezer.ProcessName.ToUpperInvariant());
                 }
             }
@@ -128,7 +128,7 @@ namespace SpraakNaarTekst
             Bestand = Path.Combine(Mappen.Tijdelijk, "computergeluid-" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".wav");
 
             var l = new JaeLoopback();
-            l.Start(Bestand, 16000, 1, sluit, 0);
+            l.Start(Bestand, 16000, 1, uitgesloten, 0);
             // even wachten tot de opname echt loopt, zo weet je zeker dat er niets mist
             starten = true;
             DateTime tot = DateTime.Now.AddSeconds(6);

@@ -216,11 +216,11 @@ namespace SpraakNaarTekst
             List<Stuk> volgorde = gevonden.OrderBy(g => g.Key).Select(g => g.Value).ToList();
 
             // 0,4 seconde stilte tussen de stukken, zodat je hoort waar een stuk begint en eindigt
-            byte[] piepjes = new byte[12800];
+            byte[] stilte = new byte[12800];
             var samen = new List<byte>();
             foreach (Stuk s in volgorde)
             {
-                if (samen.Count > 0) samen.AddRange(piepjes);
+                if (samen.Count > 0) samen.AddRange(stilte);
                 samen.AddRange(s.Pcm);
             }
             Logboek.Info("Dictaatgeheugen", "Afspelen: " + volgorde.Count + " dictaten, " + (samen.Count / 32000.0).ToString("0.0") + " s.");

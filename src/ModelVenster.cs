@@ -265,7 +265,7 @@ namespace SpraakNaarTekst
                     opname.Start(mic != null ? mic.Id : "");
                     Na(6000, delegate
                     {
-                        byte[] wav = opname.Stop();
+                        byte[] pcm = opname.Stop();
                         Geluidjes.Speel(Geluid.Stop, true);
                         if (!opname.Gestart || opname.Fout.Length > 0)
                         {
@@ -276,7 +276,7 @@ namespace SpraakNaarTekst
                         stand.Text = Herkenner.IsGeladen(pad)
                             ? Teksten.T("StatusTranscribing") : Teksten.T("StatusLoadingModel");
                         Spraak.Zeg(stand.Text);
-                        float[] samples = Herkenner.NaarFloat(wav);
+                        float[] samples = Herkenner.NaarFloat(pcm);
                         string uitslag = null, mislukt = null;
                         var draad = new System.Threading.Thread(delegate ()
                         {

@@ -121,7 +121,7 @@ namespace SpraakNaarTekst
         }
 
         /// <summary>
-        /// Pad naar het bestand als het klaarstaat, anders leeg. Een te kleine
+        /// Pad naar het bestand als het klaarstaat, anders null. Een te kleine
         /// restant van een afgebroken download telt als niet klaar.
         /// </summary>
         public static string Pad(Model m)

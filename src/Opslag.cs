@@ -137,9 +137,9 @@ namespace SpraakNaarTekst
 
         public static uint Serienummer(DriveInfo d)
         {
-            uint serie, max_, vlaggen;
+            uint serie, maxLengte, vlaggen;
             if (!GetVolumeInformation(d.RootDirectory.FullName, new StringBuilder(261), 261,
-                out serie, out max_, out vlaggen, new StringBuilder(261), 261))
+                out serie, out maxLengte, out vlaggen, new StringBuilder(261), 261))
                 return 0;
             return serie;
         }
@@ -305,10 +305,10 @@ namespace SpraakNaarTekst
             if (op == DateTime.MinValue || verschil > 2)
             {
                 // Op de plek is niets, of het is achter. Dan gaat het naar de plek...
-                string rust = Path.Combine(wortel, "Reservekopieen");
-                string vorige = op == DateTime.MinValue ? "" : Path.Combine(rust, DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
+                string reservekopieen = Path.Combine(wortel, "Reservekopieen");
+                string vorige = op == DateTime.MinValue ? "" : Path.Combine(reservekopieen, DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
                 Spiegel(Mappen.Gegevens, plek, vorige);
-                RuimOp(rust);
+                RuimOp(reservekopieen);
                 uit = Uitkomst.NaarPlek;
             }
             else if (verschil < -2)
@@ -467,10 +467,10 @@ namespace SpraakNaarTekst
                 throw new IOException(Teksten.T("ErrNoRoomForModel"));
 
             Directory.CreateDirectory(Path.GetDirectoryName(mapDoel));
-            string tijd = mapDoel + ".part";
-            File.Copy(model, tijd, true);
+            string tijdelijk = mapDoel + ".part";
+            File.Copy(model, tijdelijk, true);
             if (File.Exists(mapDoel)) File.Delete(mapDoel);
-            File.Move(tijd, mapDoel);
+            File.Move(tijdelijk, mapDoel);
             Logboek.Info("Opslag", "Spraakmodel op de stick gezet: " + mapDoel);
         }
     }

@@ -52,7 +52,7 @@ namespace SpraakNaarTekst
                 float[] wav = FFmpeg.Lees16kMono(args[1], false);
                 Logboek.Info("Test", "WAV gelezen: " + wav.Length + " samples.");
                 bool vertaal = args.Length > 5 && args[5] == "vertalen";
-                string uit = Herkenner.Uitschrijven(args[2], wav, args[3], null, null, (bool?)(args.Length <= 5 || args[5] != "volledig"), vertaal);
+                string uit = Herkenner.Uitschrijven(args[2], wav, args[3], null, null, args.Length <= 5 || args[5] != "volledig", vertaal);
                 Logboek.Info("Test", "Uitkomst: " + uit);
                 System.IO.File.WriteAllText(args[4], uit, new System.Text.UTF8Encoding(false));
                 return 0;
@@ -239,14 +239,14 @@ namespace SpraakNaarTekst
             int aantal = Math.Max(5, vakken / 10);
             var stil = System.Linq.Enumerable.Range(0, vakken)
                 .OrderBy(v => energie[v]).Take(aantal).ToArray();
-            var koppel = new double[Stap + 1];
+            var ruisbeeld = new double[Stap + 1];
             foreach (int vak in stil)
             {
                 Neem(x, vak * Stap, venster, re, im);
-                for (int k = 0; k <= Stap; k++) koppel[k] += Math.Sqrt(re[k] * re[k] + im[k] * im[k]) / aantal;
+                for (int k = 0; k <= Stap; k++) ruisbeeld[k] += Math.Sqrt(re[k] * re[k] + im[k] * im[k]) / aantal;
             }
-            var neem = new double[Stap + 1];
-            for (int k = 0; k <= Stap; k++) neem[k] = 1;
+            var vorigeMaat = new double[Stap + 1];
+            for (int k = 0; k <= Stap; k++) vorigeMaat[k] = 1;
             var uit = new float[x.Length];
             for (int vak = 0; vak < vakken; vak++)
             {
@@ -254,10 +254,10 @@ namespace SpraakNaarTekst
                 for (int k = 0; k <= Stap; k++)
                 {
                     double sterkte = Math.Sqrt(re[k] * re[k] + im[k] * im[k]);
-                    double maat = sterkte > 1e-12 ? Math.Max(0.25, 1 - 1.5 * koppel[k] / sterkte) : 0.25;
+                    double maat = sterkte > 1e-12 ? Math.Max(0.25, 1 - 1.5 * ruisbeeld[k] / sterkte) : 0.25;
                     // niet wisselend van waarde tussen vensters, want dan ontstaat een flitser geluid
-                    maat = 0.6 * maat + 0.4 * neem[k];
-                    neem[k] = maat;
+                    maat = 0.6 * maat + 0.4 * vorigeMaat[k];
+                    vorigeMaat[k] = maat;
                     re[k] *= maat; im[k] *= maat;
                     if (k > 0 && k < Stap) { re[N - k] = re[k]; im[N - k] = -im[k]; }
                 }
@@ -284,20 +284,20 @@ namespace SpraakNaarTekst
         private static void Harder(float[] y)
         {
             const int stap = 2400;
-            var platen = new System.Collections.Generic.List<double>();
+            var sterktes = new System.Collections.Generic.List<double>();
             for (int i = 0; i + stap <= y.Length; i += stap)
             {
                 double som = 0;
                 for (int j = i; j < i + stap; j++) som += y[j] * y[j];
-                platen.Add(Math.Sqrt(som / stap));
+                sterktes.Add(Math.Sqrt(som / stap));
             }
-            if (platen.Count == 0) return;
-            platen.Sort();
-            double ondergrens = platen[(int)(platen.Count * 0.95) == platen.Count ? platen.Count - 1 : (int)(platen.Count * 0.95)];
-            if (ondergrens < 1e-5) return;
+            if (sterktes.Count == 0) return;
+            sterktes.Sort();
+            double percentiel = sterktes[(int)(sterktes.Count * 0.95) == sterktes.Count ? sterktes.Count - 1 : (int)(sterktes.Count * 0.95)];
+            if (percentiel < 1e-5) return;
             double max = 0;
             foreach (float v in y) max = Math.Max(max, Math.Abs(v));
-            double winst = Math.Min(10, 0.1 / ondergrens);
+            double winst = Math.Min(10, 0.1 / percentiel);
             if (max * winst > 0.95) winst = 0.95 / max;
             if (winst <= 1) return;
             for (int i = 0; i < y.Length; i++) y[i] = (float)(y[i] * winst);
