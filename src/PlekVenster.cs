@@ -15,7 +15,7 @@ namespace SpraakNaarTekst
             List<string> paden = new List<string>();
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             string muziek = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
-            Action<string, string> Voeg = delegate(string naam, string pad)
+            Action<string, string> voeg = delegate(string naam, string pad)
             {
                 try
                 {
@@ -23,15 +23,15 @@ namespace SpraakNaarTekst
                 }
                 catch (Exception) { }
             };
-            Voeg(T("PlaceDesktop"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
-            Voeg(T("PlaceDocuments"), Environment.GetFolderPath(Environment.SpecialFolder.Personal));
-            Voeg(T("PlaceMusic"), muziek);
-            Voeg(T("PlaceDownloads"), Path.Combine(home, "Downloads"));
-            Voeg(T("PlaceEditorRecordings"), Path.Combine(muziek, "Jaaps Audio Editor opnames"));
-            foreach (KeyValuePair<string, string> cloud in Opslag.CloudMappen()) { Voeg(cloud.Key, cloud.Value); }
+            voeg(T("PlaceDesktop"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+            voeg(T("PlaceDocuments"), Environment.GetFolderPath(Environment.SpecialFolder.Personal));
+            voeg(T("PlaceMusic"), muziek);
+            voeg(T("PlaceDownloads"), Path.Combine(home, "Downloads"));
+            voeg(T("PlaceEditorRecordings"), Path.Combine(muziek, "Jaaps Audio Editor opnames"));
+            foreach (KeyValuePair<string, string> cloud in Opslag.CloudMappen()) { voeg(cloud.Key, cloud.Value); }
             foreach (DriveInfo schijf in DriveInfo.GetDrives())
             {
-                try { if (schijf.IsReady) { Voeg(Opslag.SchijfNaam(schijf), schijf.RootDirectory.FullName); } }
+                try { if (schijf.IsReady) { voeg(Opslag.SchijfNaam(schijf), schijf.RootDirectory.FullName); } }
                 catch (Exception) { }
             }
 

@@ -121,9 +121,9 @@ namespace SpraakNaarTekst
             if (model != null)
                 lijst.Add(new KeyValuePair<string, string>(model, Path.Combine(Path.Combine(doel, "Modellen"), Path.GetFileName(model))));
             // Het vertaalmodel ook, als dat een ander is.
-            string VertaalModel = Modellen.Pad(Modellen.VertaalModel);
-            if (VertaalModel != null && VertaalModel != model)
-                lijst.Add(new KeyValuePair<string, string>(VertaalModel, Path.Combine(Path.Combine(doel, "Modellen"), Path.GetFileName(VertaalModel))));
+            string vertaalModel = Modellen.Pad(Modellen.VertaalModel);
+            if (vertaalModel != null && vertaalModel != model)
+                lijst.Add(new KeyValuePair<string, string>(vertaalModel, Path.Combine(Path.Combine(doel, "Modellen"), Path.GetFileName(vertaalModel))));
             // ffmpeg gaat mee als het gevonden is en nog niet in de lijst
             // staat.
             if (FFmpeg.Ffmpeg != null || FFmpeg.Zoek())

@@ -11,24 +11,24 @@ namespace SpraakNaarTekst
 
         public static readonly Keuze[] HoudToetsen = new Keuze[]
         {
-            new Keuze { Id = "lctrlshift", Standaard = "Linker Ctrl + linker Shift (samen)", Vk = 162, Vk2 = 160 },
-            new Keuze { Id = "lctrl", Standaard = "Linker Ctrl", Vk = 162 },
-            new Keuze { Id = "lshift", Standaard = "Linker Shift", Vk = 160 },
-            new Keuze { Id = "rctrl", Standaard = "Rechter Ctrl", Vk = 163 },
-            new Keuze { Id = "ralt", Standaard = "Rechter Alt (AltGr)", Vk = 165 },
-            new Keuze { Id = "rshift", Standaard = "Rechter Shift", Vk = 161 },
-            new Keuze { Id = "scroll", Standaard = "Scroll Lock", Vk = 145 },
-            new Keuze { Id = "pause", Standaard = "Pause", Vk = 19 },
-            new Keuze { Id = "f12", Standaard = "F12", Vk = 123 }
+            new Keuze { Id = "lctrlshift", Standaard = "Linker Ctrl + linker Shift (samen)", Vk = (uint)Keys.LControlKey, Vk2 = (uint)Keys.LShiftKey },
+            new Keuze { Id = "lctrl", Standaard = "Linker Ctrl", Vk = (uint)Keys.LControlKey },
+            new Keuze { Id = "lshift", Standaard = "Linker Shift", Vk = (uint)Keys.LShiftKey },
+            new Keuze { Id = "rctrl", Standaard = "Rechter Ctrl", Vk = (uint)Keys.RControlKey },
+            new Keuze { Id = "ralt", Standaard = "Rechter Alt (AltGr)", Vk = (uint)Keys.RMenu },
+            new Keuze { Id = "rshift", Standaard = "Rechter Shift", Vk = (uint)Keys.RShiftKey },
+            new Keuze { Id = "scroll", Standaard = "Scroll Lock", Vk = (uint)Keys.Scroll },
+            new Keuze { Id = "pause", Standaard = "Pause", Vk = (uint)Keys.Pause },
+            new Keuze { Id = "f12", Standaard = "F12", Vk = (uint)Keys.F12 }
         };
 
         public static readonly Keuze[] VastToetsen = new Keuze[]
         {
-            new Keuze { Id = "ctrlaltspace", Standaard = "Ctrl+Alt+Spatie", Mods = Ctrl | Alt, Vk = 32 },
-            new Keuze { Id = "ctrlshiftspace", Standaard = "Ctrl+Shift+Spatie", Mods = Ctrl | Shift, Vk = 32 },
-            new Keuze { Id = "ctrlaltd", Standaard = "Ctrl+Alt+D", Mods = Ctrl | Alt, Vk = 68 },
-            new Keuze { Id = "ctrlaltf12", Standaard = "Ctrl+Alt+F12", Mods = Ctrl | Alt, Vk = 123 },
-            new Keuze { Id = "ctrlshiftf12", Standaard = "Ctrl+Shift+F12", Mods = Ctrl | Shift, Vk = 123 }
+            new Keuze { Id = "ctrlaltspace", Standaard = "Ctrl+Alt+Spatie", Mods = Ctrl | Alt, Vk = (uint)Keys.Space },
+            new Keuze { Id = "ctrlshiftspace", Standaard = "Ctrl+Shift+Spatie", Mods = Ctrl | Shift, Vk = (uint)Keys.Space },
+            new Keuze { Id = "ctrlaltd", Standaard = "Ctrl+Alt+D", Mods = Ctrl | Alt, Vk = (uint)Keys.D },
+            new Keuze { Id = "ctrlaltf12", Standaard = "Ctrl+Alt+F12", Mods = Ctrl | Alt, Vk = (uint)Keys.F12 },
+            new Keuze { Id = "ctrlshiftf12", Standaard = "Ctrl+Shift+F12", Mods = Ctrl | Shift, Vk = (uint)Keys.F12 }
         };
 
         internal class Keuze
@@ -84,7 +84,7 @@ namespace SpraakNaarTekst
 
         public static bool IsWijzigtoets(uint vk)
         {
-            return vk >= 160 && vk <= 165;
+            return vk >= (uint)Keys.LShiftKey && vk <= (uint)Keys.RMenu;
         }
 
         public static string Lijst()
@@ -123,25 +123,25 @@ namespace SpraakNaarTekst
                     Checked = Instellingen.JaNee("RechterCtrl", true)
                 };
                 paneel.Controls.Add(aan);
-                Label naamKeuze = new Label { Text = Teksten.T("LblHoldKey"), AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
-                ComboBox keuze = new ComboBox
+                Label naamHouden = new Label { Text = Teksten.T("LblHoldKey"), AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
+                ComboBox houden = new ComboBox
                 {
                     DropDownStyle = ComboBoxStyle.DropDownList,
                     Width = 320,
                     AccessibleName = Teksten.Kaal(Teksten.T("LblHoldKey"))
                 };
-                keuze.Items.AddRange(HoudToetsen);
-                keuze.SelectedItem = Houd;
-                Label naamVasthouden = new Label { Text = Teksten.T("LblLockKey"), AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
-                ComboBox vasthouden = new ComboBox
+                houden.Items.AddRange(HoudToetsen);
+                houden.SelectedItem = Houd;
+                Label naamVast = new Label { Text = Teksten.T("LblLockKey"), AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
+                ComboBox vast = new ComboBox
                 {
                     DropDownStyle = ComboBoxStyle.DropDownList,
                     Width = 320,
                     AccessibleName = Teksten.Kaal(Teksten.T("LblLockKey"))
                 };
-                vasthouden.Items.AddRange(VastToetsen);
-                vasthouden.SelectedItem = Vast;
-                paneel.Controls.AddRange(new Control[] { naamKeuze, keuze, naamVasthouden, vasthouden });
+                vast.Items.AddRange(VastToetsen);
+                vast.SelectedItem = Vast;
+                paneel.Controls.AddRange(new Control[] { naamHouden, houden, naamVast, vast });
 
                 FlowLayoutPanel knoppen = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 16, 0, 0) };
                 Button ok = new Button { Text = "OK", AutoSize = true, MinimumSize = new System.Drawing.Size(110, 44), DialogResult = DialogResult.OK };
@@ -157,8 +157,8 @@ namespace SpraakNaarTekst
                 if (venster.ShowDialog(eigenaar) == DialogResult.OK)
                 {
                     Instellingen.Zet("RechterCtrl", aan.Checked);
-                    Instellingen.Zet("HoudToets", ((Keuze)keuze.SelectedItem).Id);
-                    Instellingen.Zet("VastToets", ((Keuze)vasthouden.SelectedItem).Id);
+                    Instellingen.Zet("HoudToets", ((Keuze)houden.SelectedItem).Id);
+                    Instellingen.Zet("VastToets", ((Keuze)vast.SelectedItem).Id);
                     Instellingen.Bewaar();
                     dicteerder.Herstart();
                     Spraak.Zeg(string.Format(Teksten.T("MsgShortcutsSaved"), aan.Checked ? Houd.Naam : Teksten.T("KeyOff"), Vast.Naam));

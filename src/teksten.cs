@@ -9,7 +9,7 @@ namespace SpraakNaarTekst
 {
     internal static class Teksten
     {
-        private static readonly Dictionary<string, string> Nl = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> Vertalingen = new Dictionary<string, string>();
         public static System.Globalization.CultureInfo Cultuur = CultureInfo.GetCultureInfo("nl-NL");
 
         public static string Taal
@@ -36,14 +36,14 @@ namespace SpraakNaarTekst
                 catch (Exception)
                 {
                 }
-                string tweeCijferig = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-                return (tweeCijferig == "nl" || tweeCijferig == "fy") ? "nl" : "en";
+                string tweeLetters = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+                return (tweeLetters == "nl" || tweeLetters == "fy") ? "nl" : "en";
             }
         }
 
         public static void Laden()
         {
-            Nl.Clear();
+            Vertalingen.Clear();
             Lees("teksten-nl.txt");
             if (Taal == "en")
             {
@@ -62,13 +62,13 @@ namespace SpraakNaarTekst
             }
             using (StreamReader lezer = new StreamReader(stroom, Encoding.UTF8))
             {
-                string voorkant;
-                while ((voorkant = lezer.ReadLine()) != null)
+                string tekstregel;
+                while ((tekstregel = lezer.ReadLine()) != null)
                 {
-                    Match treffer = regel.Match(voorkant);
+                    Match treffer = regel.Match(tekstregel);
                     if (treffer.Success)
                     {
-                        Nl[treffer.Groups[1].Value] = treffer.Groups[2].Value.Replace("\\n", "\n");
+                        Vertalingen[treffer.Groups[1].Value] = treffer.Groups[2].Value.Replace("\\n", "\n");
                     }
                 }
             }
@@ -83,7 +83,7 @@ namespace SpraakNaarTekst
         public static string T(string sleutel)
         {
             string vertaling;
-            return Nl.TryGetValue(sleutel, out vertaling) ? vertaling : sleutel;
+            return Vertalingen.TryGetValue(sleutel, out vertaling) ? vertaling : sleutel;
         }
 
         public static string Kaal(string tekst)

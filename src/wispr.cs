@@ -95,7 +95,7 @@ namespace SpraakNaarTekst
                 }
                 List<string[]> rijen = Sqlite.Vraag(kopie, "SELECT * FROM Dictionary");
                 string[] kop = rijen[0];
-                int zin = Kolom(kop, "phrase"), herkomst = Kolom(kop, "replacement"), snippet = Kolom(kop, "isSnippet"), weg = Kolom(kop, "isDeleted");
+                int zin = Kolom(kop, "phrase"), vervanging = Kolom(kop, "replacement"), snippet = Kolom(kop, "isSnippet"), weg = Kolom(kop, "isDeleted");
                 if (zin < 0) throw new Exception("Dictionary: phrase?");
                 List<Regel> regels = new List<Regel>();
                 for (int i = 1; i < rijen.Count; i++)
@@ -105,7 +105,7 @@ namespace SpraakNaarTekst
                     Regel regel = new Regel
                     {
                         Zin = r[zin].Trim(),
-                        Vervanging = herkomst >= 0 ? r[herkomst].Trim() : "",
+                        Vervanging = vervanging >= 0 ? r[vervanging].Trim() : "",
                         Snippet = snippet >= 0 && r[snippet] == "1"
                     };
                     if (regel.Zin.Length > 0) regels.Add(regel);
