@@ -155,8 +155,7 @@ namespace SpraakNaarTekst
             string[] gevonden = Directory.GetFiles(werk, "Spraak naar tekst.exe", SearchOption.AllDirectories);
             if (gevonden.Length == 0) { return null; }
             FileVersionInfo gegevens = FileVersionInfo.GetVersionInfo(gevonden[0]);
-            Version gewensteVersie;
-            if (Version.TryParse(Regex.Replace(gegevens.FileVersion ?? gegevens.ProductVersion ?? "", @"[^0-9.]", "").Trim('.'), out gewensteVersie)) { versie = gewensteVersie; }
+            Version.TryParse(Regex.Replace(gegevens.FileVersion ?? gegevens.ProductVersion ?? "", @"[^0-9.]", "").Trim('.'), out versie);
             return Path.GetDirectoryName(gevonden[0]);
         }
 
@@ -229,12 +228,7 @@ namespace SpraakNaarTekst
             {
                 werk = NieuweUpdateMap();
                 string zip = await DownloadUpdateMap(werk, 300);
-                bron = await Task.Run(delegate {
-                    Version getal;
-                    string result = LeesUpdatePakket(zip, out getal);
-                    v = getal;
-                    return result;
-                });
+                bron = await Task.Run(delegate { return LeesUpdatePakket(zip, out v); });
             }
             catch (Exception ex)
             {

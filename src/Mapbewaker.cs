@@ -125,17 +125,15 @@ namespace SpraakNaarTekst {
 		// De audiobestanden in de map die nog helemaal niet zijn aangepakt.
 		private static List<FileInfo> NogTeDoen(string map) {
 			List<FileInfo> bestanden = new List<FileInfo>();
-			string[] pad;
-			pad = Directory.GetFiles(map);
-			foreach (string rij in pad) {
+			foreach (string pad in Directory.GetFiles(map)) {
 				FileInfo info;
 				try {
-					info = new FileInfo(rij);
+					info = new FileInfo(pad);
 					if (!IsAudio(info)) continue;
 				}
 				catch (Exception) { continue; }
 				if (Gedaan.Contains(Sleutel(info))) continue;
-				if (File.Exists(Uitvoer(rij, false)) || File.Exists(Uitvoer(rij, true))) { Gedaan.Add(Sleutel(info)); continue; } // al verwerkt
+				if (File.Exists(Uitvoer(pad, false)) || File.Exists(Uitvoer(pad, true))) { Gedaan.Add(Sleutel(info)); continue; } // al verwerkt
 				bestanden.Add(info);
 			}
 			return bestanden;

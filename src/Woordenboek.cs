@@ -12,7 +12,7 @@ namespace SpraakNaarTekst
     internal class Woord
     {
         public string Tekst = "";
-        public List<string> InPlaatsVan = new List<string>(); // hoe de cue het soms hoort
+        public List<string> InPlaatsVan = new List<string>(); // hoe het model het soms hoort
     }
 
     // Het persoonlijke woordenboek: namen die het model telkens anders hoort, en lees-hulp.
@@ -29,8 +29,7 @@ namespace SpraakNaarTekst
         public static void Laden()
         {
             Woorden.Clear();
-            object geladen = VeiligBestand.LeesJson(Bestand);
-            object[] lijst = geladen as object[];
+            object[] lijst = VeiligBestand.LeesJson(Bestand) as object[];
             if (lijst == null) return;
             foreach (object item in lijst)
             {
@@ -138,20 +137,20 @@ namespace SpraakNaarTekst
                 string[] delen = regel.Split(new[] { '=' }, 2);
                 string naam = delen[0].Trim();
                 if (naam.Length == 0) continue;
-                List<string> foutCues = delen.Length > 1 ? SplitsLijst(delen[1]) : new List<string>();
+                List<string> verhaspelingen = delen.Length > 1 ? SplitsLijst(delen[1]) : new List<string>();
                 Woord bestaand = Zoek(naam);
                 if (bestaand == null)
                 {
-                    Woorden.Add(new Woord { Tekst = naam, InPlaatsVan = foutCues });
+                    Woorden.Add(new Woord { Tekst = naam, InPlaatsVan = verhaspelingen });
                     gewijzigd++;
                     continue;
                 }
                 bool nieuw = false;
-                foreach (string cue in foutCues)
+                foreach (string verhaspeling in verhaspelingen)
                 {
                     // alleen verhaspelingen die er nog niet staan
-                    if (bestaand.InPlaatsVan.Any(delegate(String x) { return string.Equals(x, cue, StringComparison.CurrentCultureIgnoreCase); })) continue;
-                    bestaand.InPlaatsVan.Add(cue);
+                    if (bestaand.InPlaatsVan.Any(delegate(String x) { return string.Equals(x, verhaspeling, StringComparison.CurrentCultureIgnoreCase); })) continue;
+                    bestaand.InPlaatsVan.Add(verhaspeling);
                     nieuw = true;
                 }
                 if (nieuw) gewijzigd++;
@@ -197,7 +196,7 @@ namespace SpraakNaarTekst
                 }
                 return WisprFlow.NaarWoordenboek(regels.Where(delegate(WisprFlow.Regel x) { return x.Zin.Length > 0; }).ToList(), out snippets);
             }
-            StringBuilder tekst2 = new StringBuilder();
+            StringBuilder alsTekst = new StringBuilder();
             bool eerste = true;
             foreach (List<string> r in rijen)
             {
@@ -207,11 +206,11 @@ namespace SpraakNaarTekst
                 if (kopRij || r.Count == 0) continue;
                 string zin = r[0].Trim().Replace("=", "");
                 if (zin.Length == 0) continue;
-                tekst2.Append(zin);
-                if (r.Count > 1 && r[1].Trim().Length > 0) tekst2.Append(" = ").Append(r[1].Trim().Replace("=", ""));
-                tekst2.Append('\n');
+                alsTekst.Append(zin);
+                if (r.Count > 1 && r[1].Trim().Length > 0) alsTekst.Append(" = ").Append(r[1].Trim().Replace("=", ""));
+                alsTekst.Append('\n');
             }
-            return VanTekst(tekst2.ToString());
+            return VanTekst(alsTekst.ToString());
         }
 
         // Puntkomma of komma: het scheidingsteken staat in de kopregel.
